@@ -1,0 +1,176 @@
+using BepInEx.Configuration;
+using HarmonyLib;
+using RoR2;
+using UnityEngine;
+using UnityEngine.Rendering;
+
+namespace RiskOfFrames
+{
+    /// <summary>
+    /// During startup the loading screen is paced by the fps_max / vsync_count settings
+    /// (SettingsConVars.FpsMaxConVar / VSyncCountConVar). This removes the frame-rate cap and vsync for as
+    /// long as the loading screen is up, then restores the user's settings as soon as loading has finished.
+    /// While overriding, the ConVars keep reporting the user's own values.
+    /// </summary>
+    internal sealed class UncappedLoading : Feature
+    {
+        /// <summary>
+        /// Shared with OnLoadDone; once false the override is never reapplied in this process.
+        /// </summary>
+        private static bool active = true;
+        private static bool overriding;
+        private static int userTargetFrameRate;
+        private static int userVSyncCount;
+
+        public override string Name { get { return "Uncapped Loading Screen"; } }
+        public override string Description { get { return "Run the startup loading screen with no FPS cap or vsync so loading isn't paced by your refresh rate. Your FPS cap and vsync settings are restored as soon as loading finishes."; } }
+
+        public override void Install(Harmony harmony)
+        {
+            // Captured before any override so a restore without a set call still returns to the
+            // starting values.
+            userTargetFrameRate = Application.targetFrameRate;
+            userVSyncCount = QualitySettings.vSyncCount;
+
+            var fpsType = AccessTools.TypeByName("RoR2.SettingsConVars+FpsMaxConVar");
+            var vsyncType = AccessTools.TypeByName("RoR2.SettingsConVars+VSyncCountConVar");
+            if (fpsType == null || vsyncType == null)
+            {
+                Disable("fps_max / vsync_count convars not found");
+                return;
+            }
+            harmony.Patch(AccessTools.DeclaredMethod(fpsType, "SetString"),
+                prefix: new HarmonyMethod(typeof(UncappedLoading), nameof(FpsMaxSetPrefix)));
+            harmony.Patch(AccessTools.DeclaredMethod(fpsType, "GetString"),
+                postfix: new HarmonyMethod(typeof(UncappedLoading), nameof(FpsMaxGetPostfix)));
+            harmony.Patch(AccessTools.DeclaredMethod(vsyncType, "SetString"),
+                prefix: new HarmonyMethod(typeof(UncappedLoading), nameof(VSyncSetPrefix)));
+            harmony.Patch(AccessTools.DeclaredMethod(vsyncType, "GetString"),
+                postfix: new HarmonyMethod(typeof(UncappedLoading), nameof(VSyncGetPostfix)));
+
+            // As soon as load finishes, restore the user's settings.
+            RoR2Application.onLoad += OnLoadDone;
+        }
+
+        // Remember the user's own values when the real ConVars are set, so re-reading them during the
+        // loading window can report - and persist - what the user chose rather than our temporary override.
+        private static void FpsMaxSetPrefix(string newValue) { if (TextSerialization.TryParseInvariant(newValue, out int v)) userTargetFrameRate = v; }
+        /// <summary>
+        /// Only values that parse as integers are remembered; others leave the stored value
+        /// unchanged.
+        /// </summary>
+        private static void VSyncSetPrefix(string newValue) { if (TextSerialization.TryParseInvariant(newValue, out int v)) userVSyncCount = v; }
+        /// <summary>
+        /// While overriding, reads return the user's value, so the settings saved to disk hold the
+        /// user's choice rather than -1 or 0.
+        /// </summary>
+        private static void FpsMaxGetPostfix(ref string __result) { if (overriding) __result = TextSerialization.ToStringInvariant(userTargetFrameRate); }
+        private static void VSyncGetPostfix(ref string __result) { if (overriding) __result = TextSerialization.ToStringInvariant(userVSyncCount); }
+
+        // Runs while the loading screen is up and is re-applied every Update. Once loading has finished it
+        // hands off to OnLoadDone.
+        public override void Update()
+        {
+            if (!active) return;
+            // onLoad may not fire for this instance, so finishing is also detected by polling.
+            if (RoR2Application.loadFinished) { OnLoadDone(); return; }
+
+            overriding = true;
+            // Reapplied each frame because the game's settings code may set these again while
+            // loading.
+            if (QualitySettings.vSyncCount != 0) QualitySettings.vSyncCount = 0;
+            if (Application.targetFrameRate != -1) Application.targetFrameRate = -1;
+        }
+
+        private void OnLoadDone()
+        {
+            if (!active) return;
+            active = false;
+            RestoreUserSettings();
+        }
+
+        protected override void OnDisabled()
+        {
+            RestoreUserSettings();
+        }
+
+        private static void RestoreUserSettings()
+        {
+            // Nothing is restored unless this feature actually overrode the values.
+            if (!overriding) return;
+            overriding = false;
+            QualitySettings.vSyncCount = userVSyncCount;
+            Application.targetFrameRate = userTargetFrameRate;
+        }
+    }
+
+    /// <summary>
+    /// While loading, only every Nth frame is rendered (OnDemandRendering.renderFrameInterval); Update and
+    /// FixedUpdate keep running every frame, so the loading work itself is not slowed. Rendering every frame
+    /// is restored as soon as loading finishes.
+    /// </summary>
+    internal sealed class LeanLoadingScreen : Feature
+    {
+        /// <summary>
+        /// Cleared once on completion, so enabling the feature later has no effect.
+        /// </summary>
+        private static bool active = true;
+        private static bool overriding;
+        private ConfigEntry<int> interval;
+
+        public override string Name { get { return "Draw Loading Screen Less Often"; } }
+        public override string Description { get { return "During startup only draw every few frames of the loading screen (the loading work itself runs every frame), so less time goes into redrawing it. Normal rendering is back as soon as loading finishes."; } }
+
+        protected override void BindExtra(ConfigFile config)
+        {
+            // 1 draws every frame, that is no skipping; 30 is the upper bound accepted.
+            interval = config.Bind("Draw Loading Screen Less Often", "Draw Every N Frames", 6,
+                new ConfigDescription("While loading, draw one frame out of this many.", new AcceptableValueRange<int>(1, 30)));
+        }
+
+        public override void Install(Harmony harmony)
+        {
+            RoR2Application.onLoad += Done;
+        }
+
+        protected override void OnEnabled()
+        {
+            Apply();
+        }
+
+        public override void Update()
+        {
+            if (!active) return;
+            if (RoR2Application.loadFinished) { Done(); return; }
+            Apply();
+        }
+
+        private void Apply()
+        {
+            // After loading ends, enabling the feature again does not bring frame skipping back.
+            if (!active) return;
+            overriding = true;
+            if (OnDemandRendering.renderFrameInterval != interval.Value) OnDemandRendering.renderFrameInterval = interval.Value;
+        }
+
+        private void Done()
+        {
+            if (!active) return;
+            active = false;
+            Restore();
+        }
+
+        protected override void OnDisabled()
+        {
+            Restore();
+        }
+
+        private static void Restore()
+        {
+            if (!overriding) return;
+            overriding = false;
+            // 1 means render every frame.
+            OnDemandRendering.renderFrameInterval = 1;
+        }
+    }
+}
