@@ -25,11 +25,11 @@ internal sealed class FrameDriver : MonoBehaviour
             if (RoR2.RoR2Application.loadFinished && ++framesSinceLoaded == 2)
             {
                 Plugin.FlushEarlyConfigSaves();
-                Plugin.EarlyStartupTweaks(isTrueLate: true);
+                Plugin.EarlyStartupTweaks(end: true);
             }
             else
             {
-                Plugin.EarlyStartupTweaks(isTrueLate: false);
+                Plugin.EarlyStartupTweaks(end: false);
             }
         }
 
