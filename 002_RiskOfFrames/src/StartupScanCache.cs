@@ -65,7 +65,7 @@ namespace RiskOfFrames
                 : (target != null ? target.ToString() : null);
             // Rolling hash over registrations in order: two runs that register the same attributes
             // on the same targets in the same order log the same fingerprint.
-            fingerprint = fingerprint * 31L + line.GetHashCode();
+            fingerprint = line.Aggregate(fingerprint * 31L, (hash, c) => hash * 31L + c);
         }
 
         public override void Install(Harmony harmony)

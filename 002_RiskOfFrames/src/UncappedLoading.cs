@@ -1,6 +1,11 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 using RoR2;
+using RoR2.ContentManagement;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -171,6 +176,237 @@ namespace RiskOfFrames
             overriding = false;
             // 1 means render every frame.
             OnDemandRendering.renderFrameInterval = 1;
+        }
+    }
+
+    /// <summary>
+    /// While loading, Unity gets more of each frame and a bigger buffer for uploading the textures and meshes
+    /// loaded in the background (QualitySettings.asyncUploadTimeSlice / asyncUploadBufferSize). The user's values
+    /// are put back as soon as loading finishes.
+    /// </summary>
+    internal sealed class FasterLoadingUploads : Feature
+    {
+        private const int LoadingTimeSliceMs = 8;
+        private const int LoadingBufferSizeMb = 32;
+        private static bool active = true;
+        private static bool overriding;
+        private static int userTimeSlice;
+        private static int userBufferSize;
+
+        public override string Name { get { return "Faster Loading Uploads"; } }
+        public override string Description { get { return "While the game is loading, let Unity spend more of each frame, with a bigger buffer, uploading textures and meshes. Your settings are back as soon as loading finishes."; } }
+
+        public override void Install(Harmony harmony)
+        {
+            RoR2Application.onLoad += Done;
+        }
+
+        protected override void OnEnabled()
+        {
+            Apply();
+        }
+
+        public override void Update()
+        {
+            if (!active) return;
+            if (RoR2Application.loadFinished) { Done(); return; }
+            Apply();
+        }
+
+        private static void Apply()
+        {
+            if (!active) return;
+            if (!overriding)
+            {
+                userTimeSlice = QualitySettings.asyncUploadTimeSlice;
+                userBufferSize = QualitySettings.asyncUploadBufferSize;
+                overriding = true;
+            }
+            // Values the user already set higher are kept.
+            if (QualitySettings.asyncUploadTimeSlice < LoadingTimeSliceMs) QualitySettings.asyncUploadTimeSlice = LoadingTimeSliceMs;
+            if (QualitySettings.asyncUploadBufferSize < LoadingBufferSizeMb) QualitySettings.asyncUploadBufferSize = LoadingBufferSizeMb;
+        }
+
+        private static void Done()
+        {
+            if (!active) return;
+            active = false;
+            Restore();
+        }
+
+        protected override void OnDisabled()
+        {
+            Restore();
+        }
+
+        private static void Restore()
+        {
+            if (!overriding) return;
+            overriding = false;
+            QualitySettings.asyncUploadTimeSlice = userTimeSlice;
+            QualitySettings.asyncUploadBufferSize = userBufferSize;
+        }
+    }
+
+    /// <summary>
+    /// The game runs its system initializers (SystemInitializerAttribute) as a coroutine that hands the frame back
+    /// whenever its per-frame budget, FRAME_TIME_THRESHOLD_MS, is used up. While loading the budget is raised so
+    /// they finish in fewer frames; the game's value is put back as soon as loading finishes.
+    /// </summary>
+    internal sealed class FastSystemInitializers : Feature
+    {
+        private const long LoadingThresholdMs = 100;
+        private static bool active = true;
+        private static bool overriding;
+        private static long gameThreshold;
+        private static FieldInfo threshold;
+
+        public override string Name { get { return "Fast System Initializers"; } }
+        public override string Description { get { return "While the game is loading, let its startup initializers run longer each frame before the loading screen is drawn again, so they finish in fewer frames. The game's own budget is back as soon as loading finishes."; } }
+
+        public override void Install(Harmony harmony)
+        {
+            threshold = AccessTools.Field(typeof(SystemInitializerAttribute), "FRAME_TIME_THRESHOLD_MS");
+            if (threshold == null || !threshold.IsStatic || threshold.FieldType != typeof(long))
+            {
+                Disable("SystemInitializerAttribute.FRAME_TIME_THRESHOLD_MS not found");
+                return;
+            }
+            RoR2Application.onLoad += Done;
+        }
+
+        protected override void OnEnabled()
+        {
+            Apply();
+        }
+
+        public override void Update()
+        {
+            if (!active) return;
+            if (RoR2Application.loadFinished) { Done(); return; }
+            Apply();
+        }
+
+        private static void Apply()
+        {
+            if (!active) return;
+            if (!overriding)
+            {
+                gameThreshold = (long)threshold.GetValue(null);
+                overriding = true;
+            }
+            if ((long)threshold.GetValue(null) < LoadingThresholdMs) threshold.SetValue(null, LoadingThresholdMs);
+        }
+
+        private static void Done()
+        {
+            if (!active) return;
+            active = false;
+            Restore();
+        }
+
+        protected override void OnDisabled()
+        {
+            Restore();
+        }
+
+        private static void Restore()
+        {
+            if (!overriding) return;
+            overriding = false;
+            threshold.SetValue(null, gameThreshold);
+        }
+    }
+
+    /// <summary>
+    /// ContentManager.LoadContentPacks returns a coroutine that gives up a whole frame after every step. Its
+    /// coroutine is wrapped so that, while loading, steps (nested coroutines included) run back to back until the
+    /// frame's time budget is used; anything else it yields (an AsyncOperation) is passed on unchanged.
+    /// </summary>
+    internal sealed class FastContentLoading : Feature
+    {
+        private const long FrameBudgetMs = 50;
+        private static FastContentLoading instance;
+
+        public override string Name { get { return "Fast Content Loading"; } }
+        public override string Description { get { return "While the game loads its content packs, run many loading steps in each frame instead of one, so content loads in fewer frames. Same content loaded."; } }
+
+        public override void Install(Harmony harmony)
+        {
+            instance = this;
+            var load = AccessTools.Method(typeof(ContentManager), "LoadContentPacks", new[] { typeof(IProgress<float>) });
+            if (load == null || load.ReturnType != typeof(IEnumerator))
+            {
+                Disable("ContentManager.LoadContentPacks not found");
+                return;
+            }
+            harmony.Patch(load, postfix: new HarmonyMethod(typeof(FastContentLoading), nameof(LoadContentPacksPostfix)));
+        }
+
+        private static void LoadContentPacksPostfix(ref IEnumerator __result)
+        {
+            if (instance.Enabled && !RoR2Application.loadFinished) __result = Batched(__result);
+        }
+
+        private static IEnumerator Batched(IEnumerator routine)
+        {
+            var steps = new Stack<IEnumerator>();
+            steps.Push(routine);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (steps.Count > 0)
+            {
+                IEnumerator top = steps.Peek();
+                if (!top.MoveNext()) { steps.Pop(); continue; }
+                object current = top.Current;
+                // Nested coroutines run in place, as the engine runs them.
+                if (current is IEnumerator nested) { steps.Push(nested); continue; }
+                // A frame yield is skipped while the budget lasts; once the toggle goes off or loading has
+                // finished every yield is passed on again.
+                if (current == null && instance.Enabled && !RoR2Application.loadFinished && watch.ElapsedMilliseconds < FrameBudgetMs) continue;
+                yield return current;
+                watch.Restart();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Goes straight past the splash screen (SplashScreenController.Start finishes it at once) and the intro
+    /// cutscene (IntroCutsceneController.shouldSkip reads true) while on, without touching the user's splash_skip
+    /// and intro_skip settings.
+    /// </summary>
+    internal sealed class SkipSplashAndIntro : Feature
+    {
+        private static SkipSplashAndIntro instance;
+        private static MethodInfo finish;
+
+        public override string Name { get { return "Skip Splash And Intro"; } }
+        public override string Description { get { return "At startup go straight past the splash screen and the intro cutscene. The game's own splash_skip / intro_skip settings are left as they are."; } }
+
+        public override void Install(Harmony harmony)
+        {
+            instance = this;
+            var start = AccessTools.Method(typeof(SplashScreenController), "Start");
+            finish = AccessTools.Method(typeof(SplashScreenController), "Finish");
+            var shouldSkip = AccessTools.PropertyGetter(typeof(IntroCutsceneController), "shouldSkip");
+            if (start == null || finish == null || shouldSkip == null)
+            {
+                Disable("splash screen / intro cutscene not found");
+                return;
+            }
+            harmony.Patch(start, prefix: new HarmonyMethod(typeof(SkipSplashAndIntro), nameof(SplashStartPrefix)));
+            harmony.Patch(shouldSkip, postfix: new HarmonyMethod(typeof(SkipSplashAndIntro), nameof(ShouldSkipPostfix)));
+        }
+
+        private static bool SplashStartPrefix(object __instance)
+        {
+            if (!instance.Enabled) return true;
+            finish.Invoke(__instance, null);
+            return false;
+        }
+
+        private static void ShouldSkipPostfix(ref bool __result)
+        {
+            if (instance.Enabled) __result = true;
         }
     }
 }

@@ -326,6 +326,8 @@ namespace UnityEngine
             Time.unscaledTime += deltaTime;
             Time.deltaTime = Math.Min(deltaTime, Time.maximumDeltaTime) * Time.timeScale;
             Time.time += Time.deltaTime;
+            foreach (var b in Behaviours())
+                if (b.isActiveAndEnabled && !b.started) { b.started = true; Invoke(b, "Start"); }
             Time.inFixedTimeStep = true;
             while (Time.fixedTime + Time.fixedDeltaTime <= Time.time && Time.fixedDeltaTime > 0f)
             {

@@ -30,7 +30,7 @@ namespace RiskOfFrames.Tests
             Frames(3);
         }
 
-        public static Feature Feature(string name) => Plugin.Features.First(f => f.Name == name);
+        internal static Feature Feature(string name) => Plugin.Features.First(f => f.Name == name);
 
         public static void Frames(int count, float deltaTime = 1f / 60f)
         {

@@ -1,0 +1,44 @@
+// Test helper plugin: as a mod does, opens the bundles next to it and one embedded in it; logs the engine state the
+// patcher's startup tweaks change, whether a late config save reaches the file, and the game's item display prefabs.
+using System.IO;
+using System.Linq;
+using System.Text;
+using BepInEx;
+using BepInEx.Configuration;
+using RoR2;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.Scripting;
+
+[BepInPlugin("test.PatcherProbe", "PatcherProbe", "1.0.0")]
+public class PatcherProbe : BaseUnityPlugin
+{
+    private ConfigEntry<int> lateSave;
+    private int framesLoaded;
+
+    private void Awake()
+    {
+        LogState("startup");
+        foreach (string file in Directory.GetFiles(Path.GetDirectoryName(Info.Location), "*.bundle").OrderBy(f => f))
+            LogBundle(Path.GetFileName(file), AssetBundle.LoadFromFile(file));
+        LogBundle("embedded", AssetBundle.LoadFromMemory(Encoding.ASCII.GetBytes("UnityFS\nprobe-embedded\n" + new string('x', 2000))));
+        lateSave = Config.Bind("Probe", "Late Save", 0, "written after startup");
+    }
+
+    private void Update()
+    {
+        if (!RoR2Application.loadFinished || ++framesLoaded != 5) return;
+        LogState("after startup");
+        lateSave.Value = Time.frameCount;
+        Logger.LogInfo("Probe: late save on disk: " + File.ReadAllText(Config.ConfigFilePath).Contains("Late Save = " + Time.frameCount));
+        var rules = new[] { "RoR2/Base/Commando/idrsCommando.asset", "RoR2/Base/Huntress/idrsHuntress.asset" }
+            .SelectMany(a => Addressables.LoadAssetAsync<ItemDisplayRuleSet>(a).WaitForCompletion().keyAssetRuleGroups)
+            .SelectMany(g => g.displayRuleGroup.rules).Where(r => r.followerPrefabAddress.RuntimeKeyIsValid()).ToList();
+        Logger.LogInfo($"Probe: {rules.Count(r => r.followerPrefab)} of {rules.Count} display prefabs set");
+    }
+
+    private void LogState(string when) => Logger.LogInfo($"Probe: {when}: GC {GarbageCollector.GCMode}, loading priority {Application.backgroundLoadingPriority}, " +
+        $"stack traces {Application.GetStackTraceLogType(LogType.Log)}/{Application.GetStackTraceLogType(LogType.Warning)}");
+
+    private void LogBundle(string source, AssetBundle bundle) => Logger.LogInfo($"Probe: opened {source}: {(bundle ? bundle.name : "failed")}");
+}

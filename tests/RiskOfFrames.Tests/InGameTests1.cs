@@ -1,0 +1,308 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Generics.Dynamics;
+using HarmonyLib;
+using RoR2;
+using RoR2.Projectile;
+using UnityEngine;
+using Xunit;
+
+namespace RiskOfFrames.Tests
+{
+    // Damage numbers, corpses, offscreen culling and CustomEmotesAPI, driven as the game drives them.
+    [Collection("game")]
+    public sealed class InGameTests1
+    {
+        private static readonly (float amount, Vector3 position, bool crit, TeamIndex team, DamageColorIndex color)[] Hits =
+        {
+            (12f, new Vector3(1, 2, 3), false, TeamIndex.Player, DamageColorIndex.Default),
+            (250f, new Vector3(-4, 0, 7), true, TeamIndex.Monster, DamageColorIndex.Bleed),
+            (3f, new Vector3(0, 9, 0), false, TeamIndex.None, DamageColorIndex.Heal),
+        };
+
+        private static DamageNumberManager NewManager() =>
+            new GameObject("DamageNumberManager", typeof(ParticleSystem), typeof(DamageNumberManager)).GetComponent<DamageNumberManager>();
+
+        private static List<(Vector3, Color32, Vector4)> Numbers(DamageNumberManager manager)
+        {
+            var ps = manager.GetComponent<ParticleSystem>();
+            var particles = new ParticleSystem.Particle[ps.particleCount];
+            var data = new List<Vector4>();
+            ps.GetParticles(particles);
+            ps.GetCustomParticleData(data, ParticleSystemCustomData.Custom1);
+            return particles.Select((p, i) => (p.position, p.startColor, data[i])).ToList();
+        }
+
+        // Two managers' spawns interleaved; emitted at LateUpdate (or when switched off) as vanilla emits them one by one.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void DamageNumbers_AFramesSpawnsComeOutTogetherPerManager_AsVanillaWould(bool byFrame)
+        {
+            var feature = GameFixture.Feature("Batch Damage Numbers");
+            DamageNumberManager a = NewManager(), b = NewManager(), vanillaA = NewManager(), vanillaB = NewManager();
+            try
+            {
+                for (int i = 0; i < 2; i++)
+                    foreach (var h in Hits)
+                        (i == 0 && h.amount > 100f ? b : a).SpawnDamageNumber(h.amount, h.position, h.crit, h.team, h.color);
+                Assert.Equal(0, a.GetComponent<ParticleSystem>().particleCount + b.GetComponent<ParticleSystem>().particleCount);
+                if (byFrame) GameFixture.Frames(1);
+                feature.Toggle.Value = false;
+                Assert.Equal(6, a.GetComponent<ParticleSystem>().particleCount + b.GetComponent<ParticleSystem>().particleCount);
+                for (int i = 0; i < 2; i++)
+                    foreach (var h in Hits)
+                        (i == 0 && h.amount > 100f ? vanillaB : vanillaA).SpawnDamageNumber(h.amount, h.position, h.crit, h.team, h.color);
+            }
+            finally { feature.Toggle.Value = true; }
+            Assert.Equal(Numbers(vanillaA), Numbers(a));
+            Assert.Equal(Numbers(vanillaB), Numbers(b));
+            Assert.Contains((Hits[1].position, (Color32)(DamageColor.FindColor(DamageColorIndex.Bleed) * new Color(0.5568628f, 0.29411766f, 0.6039216f)), new Vector4(1, 0, 250, 1)), Numbers(b));
+            foreach (var m in new[] { a, b, vanillaA, vanillaB }) Object.Destroy(m.gameObject);
+        }
+
+        private static Corpse NewCorpse(string name, bool visible = true)
+        {
+            var go = new GameObject(name);
+            var mesh = new GameObject("mesh", typeof(SkinnedMeshRenderer), typeof(DitherModel));
+            mesh.GetComponent<SkinnedMeshRenderer>().inCameraView = visible;
+            mesh.transform.SetParent(go.transform);
+            return go.AddComponent<Corpse>();
+        }
+
+        private static Rigidbody Bone(Corpse corpse, Vector3 velocity)
+        {
+            var bone = new GameObject("bone", typeof(Rigidbody), typeof(BoxCollider));
+            bone.transform.SetParent(corpse.transform);
+            var rb = bone.GetComponent<Rigidbody>();
+            rb.interpolation = RigidbodyInterpolation.Interpolate;
+            rb.velocity = velocity;
+            return rb;
+        }
+
+        [Fact]
+        public void Corpses_AnEndedDeathClipAndARestingRagdollFreeze_NotALoopOrARollingOne_AndOffUndoesIt()
+        {
+            var feature = GameFixture.Feature("Corpse Cleanup");
+            Corpse oneShot = NewCorpse("oneShot"), looping = NewCorpse("looping"), ragdoll = NewCorpse("ragdoll"), rolling = NewCorpse("rolling");
+            oneShot.gameObject.AddComponent<Animator>().Play("death", 1f, loop: false);
+            looping.gameObject.AddComponent<Animator>().Play("writhe", 1f, loop: true);
+            Rigidbody resting = Bone(ragdoll, Vector3.zero), moving = Bone(rolling, new Vector3(0, 0, 4));
+            ragdoll.gameObject.AddComponent<RagdollController>().bones = new[] { resting.transform };
+            rolling.gameObject.AddComponent<RagdollController>().bones = new[] { moving.transform };
+
+            GameFixture.Frames(150);   // 2.5 s: before Freeze After Seconds (3)
+            Assert.True(oneShot.GetComponent<Animator>().enabled);
+            GameFixture.Frames(90);
+            Assert.False(oneShot.GetComponent<Animator>().enabled);
+            Assert.True(looping.GetComponent<Animator>().enabled);
+            Assert.True(resting.isKinematic);
+            Assert.Equal(RigidbodyInterpolation.None, resting.interpolation);
+            Assert.False(resting.GetComponent<Collider>().enabled);
+            Assert.False(moving.isKinematic);
+
+            feature.Toggle.Value = false;
+            feature.Toggle.Value = true;
+            Assert.True(oneShot.GetComponent<Animator>().enabled);
+            Assert.False(resting.isKinematic);
+            Assert.Equal(RigidbodyInterpolation.Interpolate, resting.interpolation);
+            Assert.True(resting.GetComponent<Collider>().enabled);
+            foreach (var c in new[] { oneShot, looping, ragdoll, rolling }) Object.Destroy(c.gameObject);
+            GameFixture.Frames(1);
+        }
+
+        [Fact]
+        public void Corpses_OverTheLimitTheOldestFadeOnScreenToo_AndOffFinishesTheirFade()
+        {
+            var feature = GameFixture.Feature("Corpse Cleanup");
+            var maxCorpses = AccessTools.StaticFieldRefAccess<int>(AccessTools.Field(typeof(Corpse), "maxCorpses"));
+            int limit = maxCorpses();
+            maxCorpses() = 2;
+            try
+            {
+                var corpses = Enumerable.Range(0, 4).Select(i => NewCorpse("corpse" + i)).ToArray();
+                Corpse offScreen = NewCorpse("offScreen", visible: false);
+                GameFixture.Frames(30);
+                Assert.Equal(new[] { true, true, true, false, false }, corpses.Append(offScreen).Select(c => c.dissolve));
+                float fade = corpses[0].GetComponentInChildren<DitherModel>().fade;
+                Assert.InRange(fade, 0.4f, 0.6f);
+
+                feature.Toggle.Value = false;
+                feature.Toggle.Value = true;
+                GameFixture.Frames(1);
+                Assert.False(corpses[0]);
+                Assert.False(corpses[1]);
+                foreach (var c in corpses.Skip(2).Append(offScreen)) if (c) Object.Destroy(c.gameObject);
+                GameFixture.Frames(1);
+            }
+            finally { maxCorpses() = limit; }
+        }
+
+        private static ParticleSystem Particles(GameObject go, ParticleSystemCullingMode mode)
+        {
+            var ps = go.AddComponent<ParticleSystem>();
+            var main = ps.main;
+            main.cullingMode = mode;
+            return ps;
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Culling_CharactersAnimatorsSkipPosesOffscreen_ButNotTheLocalPlayersOwn(bool localPlayer)
+        {
+            var master = new GameObject("master", typeof(CharacterMaster), typeof(PlayerCharacterMasterController), typeof(NetworkUser));
+            master.GetComponent<PlayerCharacterMasterController>().networkUser = master.GetComponent<NetworkUser>();
+            master.GetComponent<NetworkUser>().isLocalPlayer = localPlayer;
+            var body = new GameObject("body").AddComponent<CharacterBody>();
+            body.master = master.GetComponent<CharacterMaster>();
+            var model = new GameObject("mdl", typeof(Animator), typeof(CharacterModel));
+            model.transform.SetParent(body.transform);
+            var alreadyCulled = new GameObject("mdlCulled", typeof(Animator), typeof(CharacterModel));
+            alreadyCulled.GetComponent<Animator>().cullingMode = AnimatorCullingMode.CullCompletely;
+            GameFixture.Frames(1);
+            Assert.Equal(localPlayer ? AnimatorCullingMode.AlwaysAnimate : AnimatorCullingMode.CullUpdateTransforms, model.GetComponent<Animator>().cullingMode);
+            Assert.Equal(AnimatorCullingMode.CullCompletely, alreadyCulled.GetComponent<Animator>().cullingMode);
+            foreach (var go in new[] { master, body.gameObject, alreadyCulled }) Object.Destroy(go);
+        }
+
+        [Fact]
+        public void Culling_ANewItemDisplayCullsItsAnimatorsAndPausesItsParticles()
+        {
+            var prefab = new GameObject("DisplayPrefab");
+            var part = new GameObject("part", typeof(Animator));
+            part.transform.SetParent(prefab.transform);
+            Particles(part, ParticleSystemCullingMode.AlwaysSimulate);
+            var bone = new GameObject("bone");
+            var earlier = new GameObject("earlier", typeof(Animator));
+            earlier.transform.SetParent(bone.transform);
+
+            new CharacterModel.ParentedPrefabDisplay().ApplyInternal(prefab, bone.transform, Vector3.zero, Quaternion.identity, Vector3.one);
+            var display = bone.transform.GetChild(1);
+            Assert.Equal(AnimatorCullingMode.CullCompletely, display.GetComponentInChildren<Animator>().cullingMode);
+            Assert.Equal(ParticleSystemCullingMode.Pause, display.GetComponentInChildren<ParticleSystem>().main.cullingMode);
+            Assert.Equal(AnimatorCullingMode.AlwaysAnimate, earlier.GetComponent<Animator>().cullingMode);
+            Assert.Equal(ParticleSystemCullingMode.AlwaysSimulate, part.GetComponent<ParticleSystem>().main.cullingMode);
+            Object.Destroy(prefab);
+            Object.Destroy(bone);
+        }
+
+        [Fact]
+        public void Culling_EffectAndGhostTemplatesPauseOffscreen_AndSwitchedOffAreRestored()
+        {
+            var feature = GameFixture.Feature("Offscreen Culling");
+            ParticleSystem effect = Particles(new GameObject("effect"), ParticleSystemCullingMode.AlwaysSimulate),
+                ghost = Particles(new GameObject("ghost"), ParticleSystemCullingMode.AlwaysSimulate),
+                pausedByGame = Particles(new GameObject("pausedByGame"), ParticleSystemCullingMode.Pause);
+            var projectile = new GameObject("projectile");
+            projectile.SetActive(false);
+            projectile.AddComponent<ProjectileController>().ghostPrefab = ghost.gameObject;
+            feature.Toggle.Value = false;
+            EffectCatalog.SetEntries(new[] { new EffectDef { prefab = effect.gameObject }, new EffectDef { prefab = pausedByGame.gameObject } });
+            ProjectileCatalog.SetProjectilePrefabs(new[] { projectile });
+            try
+            {
+                feature.Toggle.Value = true;   // loading has finished, so at once, as at load
+                Assert.Equal(ParticleSystemCullingMode.Pause, effect.main.cullingMode);
+                Assert.Equal(ParticleSystemCullingMode.Pause, ghost.main.cullingMode);
+                feature.Toggle.Value = false;
+                Assert.Equal(ParticleSystemCullingMode.AlwaysSimulate, effect.main.cullingMode);
+                Assert.Equal(ParticleSystemCullingMode.AlwaysSimulate, ghost.main.cullingMode);
+                Assert.Equal(ParticleSystemCullingMode.Pause, pausedByGame.main.cullingMode);
+            }
+            finally
+            {
+                EffectCatalog.SetEntries(new EffectDef[0]);
+                ProjectileCatalog.SetProjectilePrefabs(new GameObject[0]);
+                feature.Toggle.Value = true;
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Culling_IkSolvesOnlyWhileASkinnedRendererOfItsModelIsVisible(bool visible)
+        {
+            var model = new GameObject("mdl", typeof(CharacterModel));
+            var mesh = new GameObject("mesh", typeof(SkinnedMeshRenderer));
+            mesh.transform.SetParent(model.transform);
+            mesh.GetComponent<SkinnedMeshRenderer>().inCameraView = visible;
+            var ik = new GameObject("ik").AddComponent<InverseKinematics>();
+            ik.transform.SetParent(model.transform);
+            ik.bone = new GameObject("foot").transform;
+            ik.target = new GameObject("ground").transform;
+            ik.target.position = new Vector3(0, -1, 0);
+            GameFixture.Frames(1);
+            Assert.Equal(visible ? ik.target.position : Vector3.zero, ik.bone.position);
+            foreach (var go in new[] { model, ik.bone.gameObject, ik.target.gameObject }) Object.Destroy(go);
+        }
+
+        [Fact]
+        public void Emotes_AnIdleConstraintIsDisabled_UntilActivated()
+        {
+            var constraint = new GameObject("bone").AddComponent<EmoteConstraint>();
+            constraint.AddSource(constraint.transform, new GameObject("emoteBone").transform);
+            Assert.False(constraint.enabled);
+            constraint.ActivateConstraints();
+            Assert.True(constraint.enabled);
+            constraint.DeactivateConstraints();
+            Assert.False(constraint.enabled);
+            Object.Destroy(constraint.gameObject);
+            Object.Destroy(constraint.emoteBone.gameObject);
+        }
+
+        private static readonly List<bool> originalRan = new List<bool>();
+        private static void RecordRun(bool __runOriginal) => originalRan.Add(__runOriginal);
+
+        // a2 starts enabled, so the first frame is the original's (it rests a2); the idle frames after are the feature's.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Emotes_TwoPartThingWhileIdleIsTheFeaturesWork_WhileEmotingTheOriginals(bool emoting)
+        {
+            var harmony = new Harmony("RiskOfFrames.Tests.TwoPartThing");
+            harmony.Patch(AccessTools.Method(typeof(BoneMapper), "TwoPartThing"), postfix: new HarmonyMethod(typeof(InGameTests1), nameof(RecordRun)));
+            var model = new GameObject("mdlCommando", typeof(InverseKinematics));
+            var ik = model.GetComponent<InverseKinematics>();
+            ik.enabled = false;
+            var mapper = new GameObject("mapper").AddComponent<BoneMapper>();
+            mapper.a1 = new GameObject("a1", typeof(Animator)).GetComponent<Animator>();
+            mapper.a1.enabled = false;
+            mapper.a2 = new GameObject("a2", typeof(Animator)).GetComponent<Animator>();
+            mapper.a2.transform.SetParent(model.transform);
+            mapper.a2.Play("none", 1f, loop: true);
+            mapper.twopart = mapper.jank = true;
+            if (emoting) mapper.currentClip = new CustomAnimationClip { name = "Dance" };
+            originalRan.Clear();
+            try
+            {
+                GameFixture.Frames(3);
+                Assert.Equal(emoting ? new[] { true, true, true } : new[] { true, false, false }, originalRan);
+                Assert.Equal(!emoting, mapper.a1.enabled);
+                Assert.Equal(emoting, mapper.a2.enabled);
+                Assert.Equal(!emoting, ik.enabled);
+                Assert.Equal(!emoting, mapper.oneFrameAnimatorLeeWay);
+            }
+            finally
+            {
+                foreach (var go in new[] { model, mapper.gameObject, mapper.a1.gameObject }) Object.Destroy(go);
+                GameFixture.Frames(1);
+                harmony.UnpatchAll(harmony.Id);
+            }
+        }
+    }
+
+    public sealed class EmotesLaunchTests
+    {
+        [Fact]
+        public void WithoutCustomEmotesApiInstalled_TheFeatureIsNotApplicable()
+        {
+            string game = Launch.NewGameFolder();
+            Assert.Contains("CustomEmotesAPI Idle Cost: on", Launch.Run(game, 1));
+            File.Delete(Path.Combine(game, "BepInEx", "plugins", "CustomEmotesAPI.dll"));
+            Assert.Contains("CustomEmotesAPI Idle Cost: not applicable (CustomEmotesAPI not installed)", Launch.Run(game, 1));
+            Directory.Delete(game, true);
+        }
+    }
+}
