@@ -27,6 +27,14 @@ if (!Directory.Exists(Paths.BepInExRootPath))
 }
 foreach (string dir in new[] { Paths.PatcherPluginPath, Paths.PluginPath, Paths.ConfigPath, Paths.CachePath, Application.streamingAssetsPath })
     Directory.CreateDirectory(dir);
+// The game's own startup bundles, as an install has them (a stand-in bundle file: "UnityFS", its name, its content).
+string bundles = Path.Combine(Application.streamingAssetsPath, "aa", "StandaloneWindows64");
+if (!Directory.Exists(bundles))
+{
+    Directory.CreateDirectory(bundles);
+    foreach (string name in new[] { "ror2-base-common_assets_all", "ror2-base-ui_assets_all" })
+        File.WriteAllText(Path.Combine(bundles, name + ".bundle"), "UnityFS\n" + name + "\n" + new string('x', 4096));
+}
 string bootConfig = Path.Combine(Application.dataPath, "boot.config");
 if (!File.Exists(bootConfig)) File.WriteAllText(bootConfig, "gfx-enable-native-gfx-jobs=1\nwait-for-native-debugger=0\n");
 

@@ -97,10 +97,11 @@ internal sealed class FasterTargetSearch : Feature
         return true;
     }
 
-    // Remember when an empty-handed search came up.
-    private static void FindTargetPostfix(MissileController __instance, Transform __result)
+    // Remember when an empty-handed search came up; a search the prefix skipped leaves the
+    // retry time as it was.
+    private static void FindTargetPostfix(MissileController __instance, Transform __result, bool __runOriginal)
     {
-        if (instance == null || !instance.Enabled) return;
+        if (instance == null || !instance.Enabled || !__runOriginal) return;
         var state = missileStates.GetOrCreateValue(__instance);
         // A found target stores 0, which fixed time always exceeds, so the next step searches
         // again. An empty search at fixed time 12.00 blocks searches until 12.10.

@@ -34,7 +34,7 @@ namespace RoR2
     }
 
     // Members the culling reads on types other stand-ins hold.
-    public partial class CharacterBody : MonoBehaviour
+    public partial class CharacterBody
     {
         public CharacterMaster master;
     }

@@ -14,7 +14,7 @@ using UnityEngine;
 namespace RoR2
 {
     [Flags]
-    public enum ConVarFlags { None = 0, ExecuteOnServer = 1, SenderMustBeServer = 2, Archive = 4, Cheat = 8, Engine = 16 }
+    public enum ConVarFlags { None = 0, Archive = 4, Engine = 16 }
 
     // Marks a static method returning IEnumerable<BaseConVar> whose console variables are registered too.
     [AttributeUsage(AttributeTargets.Method)]

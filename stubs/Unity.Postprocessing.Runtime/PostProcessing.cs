@@ -16,10 +16,7 @@ namespace UnityEngine.Rendering.PostProcessing
     }
 
     // Base of every effect's settings; the manager keeps one entry per concrete subclass marked [PostProcess].
-    public abstract partial class PostProcessEffectSettings
-    {
-        public bool active = true;
-    }
+    public abstract partial class PostProcessEffectSettings { }
 
     [PostProcess("Unity/Bloom")] public sealed partial class Bloom : PostProcessEffectSettings { }
     [PostProcess("Unity/Color Grading")] public sealed partial class ColorGrading : PostProcessEffectSettings { }

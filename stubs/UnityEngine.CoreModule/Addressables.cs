@@ -63,9 +63,9 @@ namespace UnityEngine.AddressableAssets
             foreach (string file in Directory.GetFiles(root, "*.bundle", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
             {
                 // The catalogue entry of a local bundle: its path and the CRC it was built with.
-                var options = new AssetBundleRequestOptions { BundleName = Path.GetFileNameWithoutExtension(file), Crc = AssetBundle.Crc32(File.ReadAllBytes(file)) };
+                var options = new AssetBundleRequestOptions { Crc = AssetBundle.Crc32(File.ReadAllBytes(file)) };
                 var resource = new AssetBundleResource();
-                resource.Start(new ProvideHandle(new ResourceLocationBase(options.BundleName, file, options)));
+                resource.Start(new ProvideHandle(new ResourceLocationBase(file, options)));
                 resources.Add(resource);
             }
             while (resources.Any(r => !r.isDone)) yield return null;
@@ -100,25 +100,22 @@ namespace UnityEngine.AddressableAssets
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None = 0, Succeeded = 1, Failed = 2 }
-
     // The stand-in loads from the catalogue on the calling thread, so a handle is done as soon as it is made.
     public partial struct AsyncOperationHandle<TObject>
     {
+        private readonly Exception exception;
+
         internal AsyncOperationHandle(TObject result, Exception exception)
         {
             Result = result;
-            OperationException = exception;
+            this.exception = exception;
         }
 
         public TObject Result { get; }
-        public Exception OperationException { get; }
-        public bool IsDone => true;
-        public AsyncOperationStatus Status => OperationException == null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
 
         public TObject WaitForCompletion()
         {
-            if (OperationException != null) Debug.LogError(OperationException.Message);
+            if (exception != null) Debug.LogError(exception.Message);
             return Result;
         }
     }
@@ -128,13 +125,11 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
 {
     public partial class ResourceLocationBase
     {
-        public ResourceLocationBase(string primaryKey, string internalId, object data)
+        public ResourceLocationBase(string internalId, object data)
         {
-            PrimaryKey = primaryKey;
             InternalId = internalId;
             Data = data;
         }
-        public string PrimaryKey { get; }
         public string InternalId { get; }
         public object Data { get; }
     }
@@ -144,7 +139,6 @@ namespace UnityEngine.ResourceManagement.ResourceProviders
 {
     public partial class AssetBundleRequestOptions
     {
-        public string BundleName { get; set; }
         public uint Crc { get; set; }
     }
 

@@ -109,7 +109,7 @@ namespace UnityEngine
         }
 
         // CRC-32 (IEEE), as Unity's bundle CRCs.
-        public static uint Crc32(byte[] bytes)
+        internal static uint Crc32(byte[] bytes)
         {
             uint crc = 0xFFFFFFFF;
             foreach (byte b in bytes)

@@ -1,5 +1,5 @@
 // Stand-in for Unity's physics (UnityEngine.PhysicsModule), which can't be had here: rigidbodies as plain state, and
-// colliders (boxes, spheres) that Physics.Raycast really hits.
+// box colliders that Physics.Raycast really hits.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -76,69 +76,26 @@ namespace UnityEngine
         }
     }
 
-    public partial class SphereCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f;
-
-        internal override float? Intersect(Vector3 origin, Vector3 direction)
-        {
-            var s = transform.localScale;
-            float r = radius * Math.Max(s.x, Math.Max(s.y, s.z));
-            var offset = origin - (transform.position + center);
-            float b = Vector3.Dot(offset, direction), c = offset.sqrMagnitude - r * r;
-            if (c <= 0f) return 0f;
-            float discriminant = b * b - c;
-            if (b > 0f || discriminant < 0f) return null;
-            return -b - (float)Math.Sqrt(discriminant);
-        }
-    }
-
-    public partial struct Ray
-    {
-        public Vector3 origin, direction;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-    }
-
-    public partial struct RaycastHit
-    {
-        public Vector3 point;
-        public float distance;
-        public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
-    }
-
     public static partial class Physics
     {
-        public const int DefaultRaycastLayers = ~4;
         public static bool queriesHitTriggers { get; set; } = true;
 
+        // Whether the ray meets an enabled collider on an active object in the mask within maxDistance.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        // The nearest enabled collider on an active object in the mask that the ray meets within maxDistance.
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            hitInfo = default;
             var normal = direction.normalized;
             if (normal == Vector3.zero) return false;
             bool hitTriggers = queryTriggerInteraction == QueryTriggerInteraction.Collide ||
                 queryTriggerInteraction == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
-            bool found = false;
             foreach (var collider in Collider.Live())
             {
                 if (!collider.enabled || !collider.gameObject.activeInHierarchy) continue;
                 if ((layerMask & (1 << collider.gameObject.layer)) == 0 || collider.isTrigger && !hitTriggers) continue;
                 var distance = collider.Intersect(origin, normal);
-                if (distance == null || distance.Value > maxDistance || found && distance.Value >= hitInfo.distance) continue;
-                found = true;
-                hitInfo = new RaycastHit { point = origin + normal * distance.Value, distance = distance.Value, collider = collider };
+                if (distance != null && distance.Value <= maxDistance) return true;
             }
-            return found;
+            return false;
         }
     }
 

@@ -1,4 +1,4 @@
-// Test helper plugin: as a mod does, opens the bundles next to it and one embedded in it; logs the engine state the
+// Test helper plugin: as a mod does, opens the bundles next to it and two embedded in it (from memory, from a stream); logs the engine state the
 // patcher's startup tweaks change, whether a late config save reaches the file, and the game's item display prefabs.
 using System.IO;
 using System.Linq;
@@ -22,6 +22,7 @@ public class PatcherProbe : BaseUnityPlugin
         foreach (string file in Directory.GetFiles(Path.GetDirectoryName(Info.Location), "*.bundle").OrderBy(f => f))
             LogBundle(Path.GetFileName(file), AssetBundle.LoadFromFile(file));
         LogBundle("embedded", AssetBundle.LoadFromMemory(Encoding.ASCII.GetBytes("UnityFS\nprobe-embedded\n" + new string('x', 2000))));
+        LogBundle("stream", AssetBundle.LoadFromStream(new MemoryStream(Encoding.ASCII.GetBytes("UnityFS\nprobe-stream\n" + new string('y', 2000)))));
         lateSave = Config.Bind("Probe", "Late Save", 0, "written after startup");
     }
 

@@ -34,7 +34,15 @@ namespace RiskOfFrames.Tests
             return particles.Select((p, i) => (p.position, p.startColor, data[i])).ToList();
         }
 
-        // Two managers' spawns interleaved; emitted at LateUpdate (or when switched off) as vanilla emits them one by one.
+        // Spawns into two managers, interleaved (b's one between a's): vanilla emits them one by one, the feature at
+        // LateUpdate or when switched off.
+        private static void SpawnHits(DamageNumberManager a, DamageNumberManager b)
+        {
+            for (int i = 0; i < 2; i++)
+                foreach (var h in Hits)
+                    (i == 0 && h.crit ? b : a).SpawnDamageNumber(h.amount, h.position, h.crit, h.team, h.color);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -44,16 +52,12 @@ namespace RiskOfFrames.Tests
             DamageNumberManager a = NewManager(), b = NewManager(), vanillaA = NewManager(), vanillaB = NewManager();
             try
             {
-                for (int i = 0; i < 2; i++)
-                    foreach (var h in Hits)
-                        (i == 0 && h.amount > 100f ? b : a).SpawnDamageNumber(h.amount, h.position, h.crit, h.team, h.color);
-                Assert.Equal(0, a.GetComponent<ParticleSystem>().particleCount + b.GetComponent<ParticleSystem>().particleCount);
+                SpawnHits(a, b);
+                Assert.Equal(0, Numbers(a).Count + Numbers(b).Count);
                 if (byFrame) GameFixture.Frames(1);
                 feature.Toggle.Value = false;
-                Assert.Equal(6, a.GetComponent<ParticleSystem>().particleCount + b.GetComponent<ParticleSystem>().particleCount);
-                for (int i = 0; i < 2; i++)
-                    foreach (var h in Hits)
-                        (i == 0 && h.amount > 100f ? vanillaB : vanillaA).SpawnDamageNumber(h.amount, h.position, h.crit, h.team, h.color);
+                Assert.Equal(6, Numbers(a).Count + Numbers(b).Count);
+                SpawnHits(vanillaA, vanillaB);
             }
             finally { feature.Toggle.Value = true; }
             Assert.Equal(Numbers(vanillaA), Numbers(a));
@@ -95,19 +99,13 @@ namespace RiskOfFrames.Tests
             GameFixture.Frames(150);   // 2.5 s: before Freeze After Seconds (3)
             Assert.True(oneShot.GetComponent<Animator>().enabled);
             GameFixture.Frames(90);
-            Assert.False(oneShot.GetComponent<Animator>().enabled);
-            Assert.True(looping.GetComponent<Animator>().enabled);
-            Assert.True(resting.isKinematic);
-            Assert.Equal(RigidbodyInterpolation.None, resting.interpolation);
-            Assert.False(resting.GetComponent<Collider>().enabled);
-            Assert.False(moving.isKinematic);
-
+            // (death clip's animator, looping one's, resting bone kinematic, its interpolation, its collider, rolling bone kinematic)
+            var state = () => (oneShot.GetComponent<Animator>().enabled, looping.GetComponent<Animator>().enabled, resting.isKinematic,
+                resting.interpolation, resting.GetComponent<Collider>().enabled, moving.isKinematic);
+            Assert.Equal((false, true, true, RigidbodyInterpolation.None, false, false), state());
             feature.Toggle.Value = false;
             feature.Toggle.Value = true;
-            Assert.True(oneShot.GetComponent<Animator>().enabled);
-            Assert.False(resting.isKinematic);
-            Assert.Equal(RigidbodyInterpolation.Interpolate, resting.interpolation);
-            Assert.True(resting.GetComponent<Collider>().enabled);
+            Assert.Equal((true, true, false, RigidbodyInterpolation.Interpolate, true, false), state());
             foreach (var c in new[] { oneShot, looping, ragdoll, rolling }) Object.Destroy(c.gameObject);
             GameFixture.Frames(1);
         }
@@ -125,14 +123,12 @@ namespace RiskOfFrames.Tests
                 Corpse offScreen = NewCorpse("offScreen", visible: false);
                 GameFixture.Frames(30);
                 Assert.Equal(new[] { true, true, true, false, false }, corpses.Append(offScreen).Select(c => c.dissolve));
-                float fade = corpses[0].GetComponentInChildren<DitherModel>().fade;
-                Assert.InRange(fade, 0.4f, 0.6f);
+                Assert.InRange(corpses[0].GetComponentInChildren<DitherModel>().fade, 0.4f, 0.6f);
 
                 feature.Toggle.Value = false;
                 feature.Toggle.Value = true;
                 GameFixture.Frames(1);
-                Assert.False(corpses[0]);
-                Assert.False(corpses[1]);
+                Assert.False(corpses[0] || corpses[1] || corpses[2]);
                 foreach (var c in corpses.Skip(2).Append(offScreen)) if (c) Object.Destroy(c.gameObject);
                 GameFixture.Frames(1);
             }
@@ -279,10 +275,7 @@ namespace RiskOfFrames.Tests
             {
                 GameFixture.Frames(3);
                 Assert.Equal(emoting ? new[] { true, true, true } : new[] { true, false, false }, originalRan);
-                Assert.Equal(!emoting, mapper.a1.enabled);
-                Assert.Equal(emoting, mapper.a2.enabled);
-                Assert.Equal(!emoting, ik.enabled);
-                Assert.Equal(!emoting, mapper.oneFrameAnimatorLeeWay);
+                Assert.Equal((!emoting, emoting, !emoting, !emoting), (mapper.a1.enabled, mapper.a2.enabled, ik.enabled, mapper.oneFrameAnimatorLeeWay));
             }
             finally
             {

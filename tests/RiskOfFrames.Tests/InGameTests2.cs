@@ -148,20 +148,20 @@ namespace RiskOfFrames.Tests
                 made.Add(new GameObject("Projectile", typeof(ProjectileController)));
 
                 Engine.Frame(0.025f);   // the run's first frame only starts the window
+                float start = Time.realtimeSinceStartup;
                 for (int i = 0; i < 60; i++) EffectManager.SpawnEffect((EffectIndex)1, new EffectData { origin = new Vector3(i, 50f, 0f) }, false);
                 for (int i = 0; i < 40; i++) EffectManager.SpawnEffect((EffectIndex)1, new EffectData { origin = new Vector3(i, 60f, 0f) }, true);
                 PointSoundManager.EmitSoundLocal(new AkEventIdArg(201), new Vector3(500f, 0f, 0f));
                 PointSoundManager.EmitSoundLocal(new AkEventIdArg(202), new Vector3(600f, 0f, 0f));
                 int frames = 0;
-                float sum = 0f;
                 while (!File.Exists(path) && frames < 400)
                 {
                     float dt = frames == 10 ? 0.5f : 0.025f;
                     Thread.Sleep((int)(dt * 1000f));
                     Engine.Frame(dt);
                     frames++;
-                    sum += dt;
                 }
+                float seconds = Time.realtimeSinceStartup - start;
 
                 string[] lines = File.ReadAllLines(path);
                 Assert.Equal(2, lines.Length);
@@ -170,11 +170,11 @@ namespace RiskOfFrames.Tests
                 string[] c = lines[1].Split(',');
                 Assert.Equal(new[] { Plugin.PluginVersion, "host", players.ToString(), "golemplains", "3", "0.1" }, c[1..7]);
                 float avg = float.Parse(c[7], CultureInfo.InvariantCulture);
-                Assert.InRange(avg, frames / sum * 0.9f, frames / sum * 1.01f);
+                Assert.InRange(avg, frames / seconds * 0.97f, frames / seconds * 1.03f);
                 // fewer than 200 frames: the 1% low is the one slowest frame, 0.5 s
                 Assert.Equal(new[] { "2.0", "500", enemies.ToString(), projectiles.ToString() }, c[8..12]);
                 // 100 effects drawn, the 40 sent ones counted once, as the host plays them
-                Assert.InRange(int.Parse(c[12]), 100f * avg / frames - 1f, 100f * avg / frames + 1f);
+                Assert.InRange(int.Parse(c[12]), 100f / seconds - 1f, 100f / seconds + 1f);
                 Assert.Equal(new[] { "0", Object.FindObjectsOfType<AkGameObj>().Length.ToString() }, c[13..15]);
                 Assert.True(int.Parse(c[14]) >= 2);
             }

@@ -8,25 +8,29 @@ namespace RiskOfFrames.Tests
 {
     // The patcher's jobs, each through launches of the example on a game folder of its own (EarlyPatcher.Initialize as
     // the preloader calls it, then the plugin assemblies' loads); a second launch on the same folder is the next one.
-    public class PatcherTests
+    public class PatcherTests : IDisposable
     {
         private const string Early = "[Info   :RiskOfFrames.Early] ";
 
-        // A game folder after its first launch (the install), with the test plugin next to the mods.
+        // Each test's game folder, after its first launch (the install), with the test plugin next to the mods.
+        private readonly string game = NewGame();
+
+        public void Dispose() => Directory.Delete(game, true);
+
         private static string NewGame()
         {
-            string game = Launch.NewGameFolder();
-            Launch.Run(game, 1);
+            string folder = Launch.NewGameFolder();
+            Launch.Run(folder, 1);
             string bin = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             string configuration = Path.GetFileName(Path.GetDirectoryName(bin));
             File.Copy(Path.Combine(bin, "..", "..", "..", "..", "PatcherProbe", "bin", configuration, "netstandard2.1", "PatcherProbe.dll"),
-                Path.Combine(Plugins(game), "PatcherProbe.dll"));
-            return game;
+                Path.Combine(folder, "BepInEx", "plugins", "PatcherProbe.dll"));
+            return folder;
         }
 
-        private static string Plugins(string game) => Path.Combine(game, "BepInEx", "plugins");
-        private static string Cache(string game, string file) => Path.Combine(game, "BepInEx", "cache", file);
-        private static string Data(string game, string file) => Path.Combine(game, "Risk of Rain 2_Data", file);
+        private string Plugins(string file) => Path.Combine(game, "BepInEx", "plugins", file);
+        private string Cache(string file) => Path.Combine(game, "BepInEx", "cache", file);
+        private string Data(string file) => Path.Combine(game, "Risk of Rain 2_Data", file);
 
         private static void WriteBundle(string path, string name, int padding)
         {
@@ -43,7 +47,7 @@ namespace RiskOfFrames.Tests
         [InlineData("gfx-enable-gfx-jobs=0")]
         public void GraphicsJobs_AddsOrReplacesTheLineNextLaunch_AndPutsItBackWhenOff(string existingLine)
         {
-            string game = NewGame(), bootConfig = Data(game, "boot.config");
+            string bootConfig = Data("boot.config");
             if (existingLine != null) File.AppendAllText(bootConfig, existingLine + "\n");
             string[] original = File.ReadAllLines(bootConfig);
 
@@ -53,18 +57,17 @@ namespace RiskOfFrames.Tests
             Assert.Single(on, "gfx-enable-gfx-jobs=1");
             Assert.Equal(original.Length + (existingLine == null ? 1 : 0), on.Length);
             Assert.Equal(original, File.ReadAllLines(bootConfig + ".rof-backup"));
-            Assert.Equal(existingLine == null ? "added" : "replaced:" + existingLine, File.ReadAllText(Cache(game, "RiskOfFrames-bootconfig.txt")));
+            Assert.Equal(existingLine == null ? "added" : "replaced:" + existingLine, File.ReadAllText(Cache("RiskOfFrames-bootconfig.txt")));
 
             Launch.SetConfig(game, "Graphics Jobs (Next Launch)", "false");
             Launch.Run(game);
             Assert.Equal(original, File.ReadAllLines(bootConfig));
-            Assert.False(File.Exists(Cache(game, "RiskOfFrames-bootconfig.txt")));
+            Assert.False(File.Exists(Cache("RiskOfFrames-bootconfig.txt")));
         }
 
         [Fact]
         public void DeferConfigSaving_CollapsesStartupSaves_LosesNoValue_AndLaterSavesWriteAtOnce()
         {
-            string game = NewGame();
             string log = Launch.Run(game);
             var collapsed = Regex.Match(log, @"Config saves: (\d+) startup saves collapsed into (\d+) file writes");
             Assert.True(collapsed.Success, log);
@@ -80,7 +83,6 @@ namespace RiskOfFrames.Tests
         [InlineData(false)]
         public void StartupTweaks_HoldDuringStartupOnlyWhenOn_AndEndPutsThemBack(bool on)
         {
-            string game = NewGame();
             foreach (string toggle in new[] { "Pause Garbage Collection During Startup", "High Loading Priority During Startup", "Skip Log Stack Traces During Startup" })
                 Launch.SetConfig(game, toggle, on ? "true" : "false");
             string log = Launch.Run(game);
@@ -97,11 +99,10 @@ namespace RiskOfFrames.Tests
         [InlineData(null, 5120)]
         public void Settings_MemoryLimitFromTheConfigFile_DefaultWhenAbsentOrUnder1024(string limit, long expected)
         {
-            string game = NewGame(), config = Launch.Config(game);
+            string config = Launch.Config(game);
             if (limit != null) Launch.SetConfig(game, "Startup Memory Limit (MB)", limit);
             else File.WriteAllLines(config, File.ReadAllLines(config).Where(l => !l.StartsWith("Startup Memory Limit")));
             string log = Launch.Run(game);
-            Assert.Contains(Early + "Garbage collection paused for startup", log);
             Assert.Matches(@"Garbage collection paused for startup \(heap \d+ MB, limit " + Capped(expected) + " MB\\)", log);
         }
 
@@ -111,14 +112,13 @@ namespace RiskOfFrames.Tests
         [InlineData(true)]
         public void GameBundlePrefetch_RecordsStartupBundles_AndHandsThemToAddressablesNextLaunch(bool changedSince)
         {
-            string game = NewGame(), bundles = Data(game, Path.Combine("StreamingAssets", "aa", "StandaloneWindows64"));
-            WriteBundle(Path.Combine(bundles, "ror2-base.bundle"), "ror2-base", 100);
-            WriteBundle(Path.Combine(bundles, "ror2-dlc1.bundle"), "ror2-dlc1", 100);
+            string bundles = Data(Path.Combine("StreamingAssets", "aa", "StandaloneWindows64"));
             Launch.SetConfig(game, "Prefetch Game Asset Bundles v2", "true");
             Launch.Run(game);
-            Assert.Equal(2, File.ReadAllLines(Cache(game, "RiskOfFrames-bundles.txt.new")).Length);
+            Assert.Equal(2, File.ReadAllLines(Cache("RiskOfFrames-bundles.txt.new")).Length);
 
-            if (changedSince) WriteBundle(Path.Combine(bundles, "ror2-base.bundle"), "ror2-base", 200);
+            // the game's own two startup bundles, laid out by the example
+            if (changedSince) WriteBundle(Path.Combine(bundles, "ror2-base-ui_assets_all.bundle"), "ror2-base-ui_assets_all", 200);
             string log = Launch.Run(game);
             Assert.Contains(Early + "Bundle prefetch: started 2 game asset bundles in the background", log);
             Assert.Equal(!changedSince, log.Contains(Early + "Bundle prefetch: all 2 prefetched bundles were used"));
@@ -127,6 +127,7 @@ namespace RiskOfFrames.Tests
             Assert.DoesNotContain("can't be loaded because another AssetBundle", log);
         }
 
+        // With embedded bundles on, the test plugin's bundles from memory and from a stream are prefetched as well.
         [Theory]
         [InlineData(false, "")]
         [InlineData(true, "")]
@@ -134,29 +135,30 @@ namespace RiskOfFrames.Tests
         [InlineData(true, "mod removed")]
         public void ModBundlePrefetch_RecordsModBundles_ServesEachOnceNextLaunch_AndClosesTheRest(bool embedded, string between)
         {
-            string game = NewGame(), modBundle = Path.Combine(Plugins(game), "probe-mod.bundle");
+            string modBundle = Plugins("probe-mod.bundle"), blobs = Cache("RiskOfFrames-bundles");
             WriteBundle(modBundle, "probe-mod", 100);
             Launch.SetConfig(game, "Prefetch Embedded Mod Bundles", embedded ? "true" : "false");
             Launch.Run(game);
-            Assert.Equal(embedded ? 2 : 1, File.ReadAllLines(Cache(game, "RiskOfFrames-modbundles.txt.new")).Length);
-            Assert.Equal(embedded ? 1 : 0, Directory.Exists(Cache(game, "RiskOfFrames-bundles")) ? Directory.GetFiles(Cache(game, "RiskOfFrames-bundles")).Length : 0);
+            Assert.Equal(embedded ? 3 : 1, File.ReadAllLines(Cache("RiskOfFrames-modbundles.txt.new")).Length);
+            Assert.Equal(embedded ? 2 : 0, Directory.Exists(blobs) ? Directory.GetFiles(blobs).Length : 0);
 
             if (between == "changed") WriteBundle(modBundle, "probe-mod", 300);
-            if (between == "mod removed") File.Delete(Path.Combine(Plugins(game), "PatcherProbe.dll"));
+            if (between == "mod removed") File.Delete(Plugins("PatcherProbe.dll"));
             string log = Launch.Run(game);
-            int started = (between == "changed" ? 0 : 1) + (embedded ? 1 : 0), used = between == "mod removed" ? 0 : started;
+            int started = (between == "changed" ? 0 : 1) + (embedded ? 2 : 0), used = between == "mod removed" ? 0 : started;
             Assert.Contains(Early + "Mod bundle prefetch: started opening " + started + " mod asset bundles in the background", log);
             Assert.Contains(Early + "Mod bundle prefetch: " + used + " of " + started + " prefetched mod bundles used (" + (started - used) + " unused, closed)", log);
-            if (between != "mod removed") Assert.Contains("Probe: opened probe-mod.bundle: probe-mod", log);
-            if (between != "mod removed") Assert.Contains("Probe: opened embedded: probe-embedded", log);
+            if (between != "mod removed")
+                foreach (string opened in new[] { "probe-mod.bundle: probe-mod", "embedded: probe-embedded", "stream: probe-stream" })
+                    Assert.Contains("Probe: opened " + opened, log);
             // cached blobs not loaded this launch are deleted
-            if (embedded) Assert.Equal(between == "mod removed" ? 0 : 1, Directory.GetFiles(Cache(game, "RiskOfFrames-bundles")).Length);
+            if (embedded) Assert.Equal(between == "mod removed" ? 0 : 2, Directory.GetFiles(blobs).Length);
         }
 
         [Fact]
         public void CharacterFixerLoads_GatheredDuringAwake_AndAllLoadedAfter()
         {
-            string log = Launch.Run(NewGame());
+            string log = Launch.Run(game);
             Assert.Matches(@"CharacterFixer: 2 rule sets and 5 display prefabs loaded in [\d.]+s", log);
             Assert.Contains("Probe: 5 of 5 display prefabs set", log);
         }

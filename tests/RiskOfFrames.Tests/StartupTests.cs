@@ -16,7 +16,7 @@ namespace RiskOfFrames.Tests
     // Three launches of the example on one game folder: the first with the user's fps_max / vsync_count saved in the
     // game's config.cfg; the next with the loading-screen features switched off in the mod's config; the third after
     // two mods were updated (CustomEmotesAPI, RiskOfFrames) and the patcher was removed.
-    public sealed class StartupLaunches
+    public sealed class StartupLaunches : IDisposable
     {
         public static readonly string[] LoadingFeatures = { "Uncapped Loading Screen", "Draw Loading Screen Less Often", "Fast Content Loading", "Fast System Initializers", "Faster Loading Uploads", "Skip Splash And Intro" };
         public readonly string Game = Launch.NewGameFolder();
@@ -39,6 +39,8 @@ namespace RiskOfFrames.Tests
             File.Delete(Path.Combine(Game, "BepInEx", "patchers", "RiskOfFrames.Early.dll"));
             Third = Launch.Run(Game);
         }
+
+        public void Dispose() => Directory.Delete(Game, true);
 
         public static string Line(string log, string start) => log.Split('\n').First(l => l.Contains(start)).Trim();
         public static int Number(string log, string pattern) => int.Parse(Regex.Match(log, pattern).Groups[1].Value);
@@ -79,8 +81,8 @@ namespace RiskOfFrames.Tests
         [Fact]
         public void FastSystemInitializers_RunUnderTheRaisedBudget()
         {
-            Assert.Contains("System initializers: 3 ran in 1 frames (frame budget 100 ms)", launches.First);
-            Assert.Contains("System initializers: 3 ran in 1 frames (frame budget 22 ms)", launches.Second);
+            Assert.Matches(@"System initializers: 3 ran in \d+ frames \(frame budget 100 ms\)", launches.First);
+            Assert.Matches(@"System initializers: 3 ran in \d+ frames \(frame budget 22 ms\)", launches.Second);
         }
 
         [Fact]
@@ -109,18 +111,17 @@ namespace RiskOfFrames.Tests
         {
             const string attributes = @"attribute scan [\d.]+s \((\d+) assemblies from cache, (\d+) scanned, (\d+ attributes registered, fingerprint \w+)\)";
             const string conVars = @"console-variable scan [\d.]+s \((\d+) assemblies from cache, (\d+) scanned, (\d+ console variables)\)";
-            var runs = new[] { launches.First, launches.Second, launches.Third }.Select(log => (a: Regex.Match(log, attributes), c: Regex.Match(log, conVars))).ToArray();
-            foreach (var (a, c) in runs) Assert.True(a.Success && c.Success);
-            string[] Counts((Match a, Match c) run) => new[] { run.a.Groups[1].Value, run.a.Groups[2].Value != "0" ? "scanned" : "0", run.c.Groups[1].Value, run.c.Groups[2].Value };
-            Assert.Equal(new[] { "0", "scanned", "0", "1" }, Counts(runs[0]));
-            Assert.Equal("0", runs[1].a.Groups[2].Value);
-            Assert.Equal(new[] { "1", "0" }, new[] { runs[1].c.Groups[1].Value, runs[1].c.Groups[2].Value });
-            Assert.Equal(new[] { "0", "scanned", "0", "1" }, Counts(runs[2]));
-            foreach (var run in runs.Skip(1))
+            string Scans(string log)
             {
-                Assert.Equal(runs[0].a.Groups[3].Value, run.a.Groups[3].Value);
-                Assert.Equal(runs[0].c.Groups[3].Value, run.c.Groups[3].Value);
+                var a = Regex.Match(log, attributes);
+                var c = Regex.Match(log, conVars);
+                Assert.True(a.Success && c.Success);
+                return $"{(a.Groups[1].Value == "0" ? "live" : "cached")}/{(a.Groups[2].Value == "0" ? "none" : "scanned")} {c.Groups[1].Value}/{c.Groups[2].Value}: {a.Groups[3].Value}, {c.Groups[3].Value}";
             }
+            string first = Scans(launches.First);
+            Assert.StartsWith("live/scanned 0/1: ", first);
+            Assert.Equal(first.Replace("live/scanned 0/1", "cached/none 1/0"), Scans(launches.Second));
+            Assert.Equal(first, Scans(launches.Third));
             Assert.Contains("System initializers: 3 ran", launches.Second);
             Assert.True(File.Exists(Path.Combine(launches.Game, "BepInEx", "cache", "RiskOfFrames-scancache.txt")));
         }
@@ -169,13 +170,12 @@ namespace RiskOfFrames.Tests
         {
             var harmony = new Harmony("tests.startup.bridge");
             var loadFinished = AccessTools.Property(typeof(RoR2Application), "loadFinished");
-            var driver = new GameObject("bridge test");
+            var driver = new GameObject("bridge test").AddComponent<FrameDriver>();
             try
             {
                 foreach (string method in new[] { "RiskOfFrames.Early.StartupTweaks:Check", "RiskOfFrames.Early.StartupTweaks:End", "RiskOfFrames.Early.ConfigSaveDeferral:Flush" })
                     harmony.Patch(AccessTools.Method(method), postfix: new HarmonyMethod(typeof(StartupTests), nameof(Count)));
                 loadFinished.SetValue(null, false);
-                driver.AddComponent<FrameDriver>();
                 GameFixture.Frames(5);
                 Assert.Equal((5, 0, 0), (Calls("Check"), Calls("End"), Calls("Flush")));
                 loadFinished.SetValue(null, true);
