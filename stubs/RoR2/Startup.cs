@@ -166,7 +166,7 @@ namespace RoR2
             if (finished) return;
             finished = true;
             Debug.Log($"Splash screen finished after {frames} frames");
-            Destroy(this);
+            Destroy(gameObject);
         }
     }
 
@@ -186,7 +186,7 @@ namespace RoR2
             age += Time.unscaledDeltaTime;
             if (age < Duration) return;
             Debug.Log($"Intro cutscene finished after {frames} frames; loading scene: title");
-            Destroy(this);
+            Destroy(gameObject);
         }
     }
 }

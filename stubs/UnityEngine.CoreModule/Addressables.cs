@@ -54,23 +54,29 @@ namespace UnityEngine.AddressableAssets
             }
         }
 
-        // The startup step of the game: every bundle under StreamingAssets, all started at once, waited for together.
+        // The startup step of the game: every bundle under StreamingAssets but the stages' scene bundles (those load with
+        // their stage, through LoadBundle), all started at once, waited for together.
         public static IEnumerator LoadStartupBundles()
         {
             string root = Application.streamingAssetsPath;
             if (!Directory.Exists(root)) yield break;
-            var resources = new List<AssetBundleResource>();
-            foreach (string file in Directory.GetFiles(root, "*.bundle", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
-            {
-                // The catalogue entry of a local bundle: its path and the CRC it was built with.
-                var options = new AssetBundleRequestOptions { Crc = AssetBundle.Crc32(File.ReadAllBytes(file)) };
-                var resource = new AssetBundleResource();
-                resource.Start(new ProvideHandle(new ResourceLocationBase(file, options)));
-                resources.Add(resource);
-            }
+            var resources = Directory.GetFiles(root, "*.bundle", SearchOption.AllDirectories).Where(f => !f.EndsWith("_scenes_all.bundle", StringComparison.Ordinal))
+                .OrderBy(f => f, StringComparer.Ordinal).Select(StartBundle).ToList();
             while (resources.Any(r => !r.isDone)) yield return null;
             foreach (var r in resources.Where(r => r.GetAssetBundle() == null))
                 Debug.LogError("Failed to load startup bundle " + r.location.InternalId);
+        }
+
+        // A bundle loaded on demand (a stage's scenes after startup, a mod's own bundle), waited for at once; null when it fails.
+        public static AssetBundle LoadBundle(string file) => StartBundle(file).WaitForCompletion();
+
+        private static AssetBundleResource StartBundle(string file)
+        {
+            // The catalogue entry of a local bundle: its path and the CRC it was built with.
+            var options = new AssetBundleRequestOptions { Crc = AssetBundle.Crc32(File.ReadAllBytes(file)) };
+            var resource = new AssetBundleResource();
+            resource.Start(new ProvideHandle(new ResourceLocationBase(file, options)));
+            return resource;
         }
     }
 
@@ -163,6 +169,13 @@ namespace UnityEngine.ResourceManagement.ResourceProviders
         internal ResourceLocationBase location => m_ProvideHandle.Location;
 
         public AssetBundle GetAssetBundle() => m_AssetBundle;
+
+        // Finishes the load on the calling thread, as Addressables' WaitForCompletion does.
+        internal AssetBundle WaitForCompletion()
+        {
+            if (!isDone) _ = (m_RequestOperation as AssetBundleCreateRequest)?.assetBundle;
+            return m_AssetBundle;
+        }
 
         internal void Start(ProvideHandle provideHandle)
         {

@@ -427,8 +427,16 @@ namespace UnityEngine
             if (obj is GameObject go)
             {
                 foreach (var child in go.transform.children.ToList()) DestroyNow(child.gameObject);
-                foreach (var c in go.components.ToList()) DestroyNow(c);
+                // behaviours get OnDisable and OnDestroy while their object still stands, as in Unity
+                foreach (var b in go.components.OfType<MonoBehaviour>().ToList()) DestroyNow(b);
+                foreach (var c in go.components) c.destroyed = true;
+                go.components.Clear();
                 go.transform.SetParent(null);
+            }
+            else if (obj is Transform t)
+            {
+                DestroyNow(t.gameObject);
+                return;
             }
             else if (obj is Component c)
             {
@@ -438,7 +446,6 @@ namespace UnityEngine
                     Invoke(b, "OnDestroy");
                     behaviours.Remove(b);
                 }
-                if (c is Transform && c.gameObject) { DestroyNow(c.gameObject); return; }
                 c.gameObject?.components.Remove(c);
             }
             obj.destroyed = true;

@@ -1,5 +1,6 @@
-// Test helper plugin: as a mod does, opens the bundles next to it and two embedded in it (from memory, from a stream); logs the engine state the
-// patcher's startup tweaks change, whether a late config save reaches the file, and the game's item display prefabs.
+// Test helper plugin: as a mod does, opens the bundles next to it, two embedded in it (from memory, from a stream) and its own Addressables
+// bundles (aa/); logs the engine state the patcher's startup tweaks change, whether a late config save reaches the file, and the game's item
+// display prefabs; after loading, loads the stages' scene bundles as the game does on demand.
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -23,6 +24,10 @@ public class PatcherProbe : BaseUnityPlugin
             LogBundle(Path.GetFileName(file), AssetBundle.LoadFromFile(file));
         LogBundle("embedded", AssetBundle.LoadFromMemory(Encoding.ASCII.GetBytes("UnityFS\nprobe-embedded\n" + new string('x', 2000))));
         LogBundle("stream", AssetBundle.LoadFromStream(new MemoryStream(Encoding.ASCII.GetBytes("UnityFS\nprobe-stream\n" + new string('y', 2000)))));
+        // its own Addressables bundles, outside StreamingAssets
+        string own = Path.Combine(Path.GetDirectoryName(Info.Location), "aa");
+        if (Directory.Exists(own))
+            foreach (string file in Directory.GetFiles(own, "*.bundle")) LogBundle("aa/" + Path.GetFileName(file), Addressables.LoadBundle(file));
         lateSave = Config.Bind("Probe", "Late Save", 0, "written after startup");
     }
 
@@ -36,6 +41,9 @@ public class PatcherProbe : BaseUnityPlugin
             .SelectMany(a => Addressables.LoadAssetAsync<ItemDisplayRuleSet>(a).WaitForCompletion().keyAssetRuleGroups)
             .SelectMany(g => g.displayRuleGroup.rules).Where(r => r.followerPrefabAddress.RuntimeKeyIsValid()).ToList();
         Logger.LogInfo($"Probe: {rules.Count(r => r.followerPrefab)} of {rules.Count} display prefabs set");
+        // a stage's scene bundles load on demand once the game is up
+        foreach (string file in Directory.GetFiles(Application.streamingAssetsPath, "*_scenes_all.bundle", SearchOption.AllDirectories))
+            LogBundle(Path.GetFileName(file), Addressables.LoadBundle(file));
     }
 
     private void LogState(string when) => Logger.LogInfo($"Probe: {when}: GC {GarbageCollector.GCMode}, loading priority {Application.backgroundLoadingPriority}, " +

@@ -22,7 +22,7 @@ namespace RiskOfFrames.Tests
 
         public void Dispose()
         {
-            foreach (var behaviour in made.SelectMany(go => go.GetComponents<MonoBehaviour>())) UnityEngine.Object.Destroy(behaviour);
+            foreach (var go in made) UnityEngine.Object.Destroy(go);
             undo.Reverse();
             foreach (var action in undo) action();
             // off and on again: Overload Mode leaves 30 Hz and starts its timers anew

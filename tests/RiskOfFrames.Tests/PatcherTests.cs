@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using HarmonyLib;
 using Xunit;
 
 namespace RiskOfFrames.Tests
@@ -106,23 +107,32 @@ namespace RiskOfFrames.Tests
             Assert.Matches(@"Garbage collection paused for startup \(heap \d+ MB, limit " + Capped(expected) + " MB\\)", log);
         }
 
-        // A bundle changed since it was recorded has another CRC: its prefetch fails and the game loads it itself.
+        // A bundle changed since it was recorded has another CRC: its prefetch fails and the game loads it itself. A stage's
+        // scene bundle (loaded after loading has finished) and the test plugin's own bundle outside StreamingAssets load
+        // normally, never recorded; the latter isn't prefetched even when the list names it.
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
         public void GameBundlePrefetch_RecordsStartupBundles_AndHandsThemToAddressablesNextLaunch(bool changedSince)
         {
-            string bundles = Data(Path.Combine("StreamingAssets", "aa", "StandaloneWindows64"));
+            string bundles = Data(Path.Combine("StreamingAssets", "aa", "StandaloneWindows64")), own = Plugins(Path.Combine("aa", "probe-own.bundle"));
+            WriteBundle(Path.Combine(bundles, "ror2-base-golemplains_scenes_all.bundle"), "ror2-base-golemplains_scenes_all", 100);
+            WriteBundle(own, "probe-own", 100);
             Launch.SetConfig(game, "Prefetch Game Asset Bundles v2", "true");
             Launch.Run(game);
-            Assert.Equal(2, File.ReadAllLines(Cache("RiskOfFrames-bundles.txt.new")).Length);
+            string list = Cache("RiskOfFrames-bundles.txt.new");
+            Assert.Equal(2, File.ReadAllLines(list).Length);
 
             // the game's own two startup bundles, laid out by the example
             if (changedSince) WriteBundle(Path.Combine(bundles, "ror2-base-ui_assets_all.bundle"), "ror2-base-ui_assets_all", 200);
+            File.AppendAllText(list, own + "|" + AccessTools.Method(typeof(UnityEngine.AssetBundle), "Crc32").Invoke(null, new object[] { File.ReadAllBytes(own) }) + "\n");
             string log = Launch.Run(game);
             Assert.Contains(Early + "Bundle prefetch: started 2 game asset bundles in the background", log);
             Assert.Equal(!changedSince, log.Contains(Early + "Bundle prefetch: all 2 prefetched bundles were used"));
+            Assert.Contains(Early + "Bundle prefetch: recorded 2 startup bundles; " + (changedSince ? 1 : 2) + " served from prefetch, " + (changedSince ? 1 : 0) + " prefetched", log);
             Assert.Equal(changedSince, log.Contains("CRC Mismatch"));
+            Assert.Contains("Probe: opened aa/probe-own.bundle: probe-own", log);
+            Assert.Contains("Probe: opened ror2-base-golemplains_scenes_all.bundle: ror2-base-golemplains_scenes_all", log);
             Assert.DoesNotContain("Failed to load startup bundle", log);
             Assert.DoesNotContain("can't be loaded because another AssetBundle", log);
         }
