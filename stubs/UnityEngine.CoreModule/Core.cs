@@ -274,7 +274,8 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup => (float)Engine.clock.Elapsed.TotalSeconds;
+        // the player loop's own clock: the frame times it was given, unscaled
+        public static float realtimeSinceStartup => unscaledTime;
         public static bool inFixedTimeStep { get; internal set; }
     }
 
@@ -309,7 +310,6 @@ namespace UnityEngine
     /// </summary>
     public static partial class Engine
     {
-        internal static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<AsyncOperation> operations = new List<AsyncOperation>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using BepInEx;
 using RoR2;
 using RoR2.Audio;
@@ -110,11 +109,7 @@ namespace RiskOfFrames.Tests
         // Frames at 40 FPS, in real time as well, since the log's window runs on the real clock.
         private static void Play(float seconds)
         {
-            for (float t = 0f; t < seconds; t += 0.025f)
-            {
-                Thread.Sleep(25);
-                Engine.Frame(0.025f);
-            }
+            for (float t = 0f; t < seconds; t += 0.025f) Engine.Frame(0.025f);
         }
 
         [Fact]
@@ -157,7 +152,6 @@ namespace RiskOfFrames.Tests
                 while (!File.Exists(path) && frames < 400)
                 {
                     float dt = frames == 10 ? 0.5f : 0.025f;
-                    Thread.Sleep((int)(dt * 1000f));
                     Engine.Frame(dt);
                     frames++;
                 }
