@@ -180,21 +180,13 @@ namespace RiskOfFrames
     }
 
     /// <summary>
-    /// While loading, Unity gets more of each frame and a bigger buffer for uploading the textures and meshes
-    /// loaded in the background (QualitySettings.asyncUploadTimeSlice / asyncUploadBufferSize). The user's values
-    /// are put back as soon as loading finishes.
+    /// Shape shared by the features below that raise an engine or game value while loading: the value found is kept,
+    /// raised every frame until loading finishes, and put back when loading finishes or the toggle goes off.
     /// </summary>
-    internal sealed class FasterLoadingUploads : Feature
+    internal abstract class RaisedWhileLoading : Feature
     {
-        private const int LoadingTimeSliceMs = 8;
-        private const int LoadingBufferSizeMb = 32;
-        private static bool active = true;
-        private static bool overriding;
-        private static int userTimeSlice;
-        private static int userBufferSize;
-
-        public override string Name { get { return "Faster Loading Uploads"; } }
-        public override string Description { get { return "While the game is loading, let Unity spend more of each frame, with a bigger buffer, uploading textures and meshes. Your settings are back as soon as loading finishes."; } }
+        private bool active = true;
+        private bool overriding;
 
         public override void Install(Harmony harmony)
         {
@@ -213,21 +205,18 @@ namespace RiskOfFrames
             Apply();
         }
 
-        private static void Apply()
+        private void Apply()
         {
             if (!active) return;
             if (!overriding)
             {
-                userTimeSlice = QualitySettings.asyncUploadTimeSlice;
-                userBufferSize = QualitySettings.asyncUploadBufferSize;
+                Keep();
                 overriding = true;
             }
-            // Values the user already set higher are kept.
-            if (QualitySettings.asyncUploadTimeSlice < LoadingTimeSliceMs) QualitySettings.asyncUploadTimeSlice = LoadingTimeSliceMs;
-            if (QualitySettings.asyncUploadBufferSize < LoadingBufferSizeMb) QualitySettings.asyncUploadBufferSize = LoadingBufferSizeMb;
+            Raise();
         }
 
-        private static void Done()
+        private void Done()
         {
             if (!active) return;
             active = false;
@@ -239,10 +228,48 @@ namespace RiskOfFrames
             Restore();
         }
 
-        private static void Restore()
+        private void Restore()
         {
             if (!overriding) return;
             overriding = false;
+            PutBack();
+        }
+
+        protected abstract void Keep();
+        protected abstract void Raise();
+        protected abstract void PutBack();
+    }
+
+    /// <summary>
+    /// While loading, Unity gets more of each frame and a bigger buffer for uploading the textures and meshes
+    /// loaded in the background (QualitySettings.asyncUploadTimeSlice / asyncUploadBufferSize). The user's values
+    /// are put back as soon as loading finishes.
+    /// </summary>
+    internal sealed class FasterLoadingUploads : RaisedWhileLoading
+    {
+        private const int LoadingTimeSliceMs = 8;
+        private const int LoadingBufferSizeMb = 32;
+        private int userTimeSlice;
+        private int userBufferSize;
+
+        public override string Name { get { return "Faster Loading Uploads"; } }
+        public override string Description { get { return "While the game is loading, let Unity spend more of each frame, with a bigger buffer, uploading textures and meshes. Your settings are back as soon as loading finishes."; } }
+
+        protected override void Keep()
+        {
+            userTimeSlice = QualitySettings.asyncUploadTimeSlice;
+            userBufferSize = QualitySettings.asyncUploadBufferSize;
+        }
+
+        protected override void Raise()
+        {
+            // Values the user already set higher are kept.
+            if (QualitySettings.asyncUploadTimeSlice < LoadingTimeSliceMs) QualitySettings.asyncUploadTimeSlice = LoadingTimeSliceMs;
+            if (QualitySettings.asyncUploadBufferSize < LoadingBufferSizeMb) QualitySettings.asyncUploadBufferSize = LoadingBufferSizeMb;
+        }
+
+        protected override void PutBack()
+        {
             QualitySettings.asyncUploadTimeSlice = userTimeSlice;
             QualitySettings.asyncUploadBufferSize = userBufferSize;
         }
@@ -253,13 +280,11 @@ namespace RiskOfFrames
     /// whenever its per-frame budget, FRAME_TIME_THRESHOLD_MS, is used up. While loading the budget is raised so
     /// they finish in fewer frames; the game's value is put back as soon as loading finishes.
     /// </summary>
-    internal sealed class FastSystemInitializers : Feature
+    internal sealed class FastSystemInitializers : RaisedWhileLoading
     {
         private const long LoadingThresholdMs = 100;
-        private static bool active = true;
-        private static bool overriding;
-        private static long gameThreshold;
-        private static FieldInfo threshold;
+        private long gameThreshold;
+        private FieldInfo threshold;
 
         public override string Name { get { return "Fast System Initializers"; } }
         public override string Description { get { return "While the game is loading, let its startup initializers run longer each frame before the loading screen is drawn again, so they finish in fewer frames. The game's own budget is back as soon as loading finishes."; } }
@@ -272,48 +297,21 @@ namespace RiskOfFrames
                 Disable("SystemInitializerAttribute.FRAME_TIME_THRESHOLD_MS not found");
                 return;
             }
-            RoR2Application.onLoad += Done;
+            base.Install(harmony);
         }
 
-        protected override void OnEnabled()
+        protected override void Keep()
         {
-            Apply();
+            gameThreshold = (long)threshold.GetValue(null);
         }
 
-        public override void Update()
+        protected override void Raise()
         {
-            if (!active) return;
-            if (RoR2Application.loadFinished) { Done(); return; }
-            Apply();
-        }
-
-        private static void Apply()
-        {
-            if (!active) return;
-            if (!overriding)
-            {
-                gameThreshold = (long)threshold.GetValue(null);
-                overriding = true;
-            }
             if ((long)threshold.GetValue(null) < LoadingThresholdMs) threshold.SetValue(null, LoadingThresholdMs);
         }
 
-        private static void Done()
+        protected override void PutBack()
         {
-            if (!active) return;
-            active = false;
-            Restore();
-        }
-
-        protected override void OnDisabled()
-        {
-            Restore();
-        }
-
-        private static void Restore()
-        {
-            if (!overriding) return;
-            overriding = false;
             threshold.SetValue(null, gameThreshold);
         }
     }
