@@ -1,7 +1,9 @@
 // Stand-in for the game's character models and catalogs (RoR2), which can't be had here: a model finds its body at
-// Start, item displays are instantiated under their parent, the effect and projectile catalogs hold their prefabs,
+// Start, item displays are instantiated under their parent, the effect and projectile catalogs hold their prefabs (built from the content at startup),
 // and Generics' inverse kinematics moves a bone onto its target each LateUpdate.
+using System.Linq;
 using System.Runtime.CompilerServices;
+using RoR2.ContentManagement;
 using RoR2.Projectile;
 using UnityEngine;
 
@@ -61,6 +63,19 @@ namespace RoR2
         public static int effectCount => entries.Length;
         public static EffectDef GetEffectDef(EffectIndex effectIndex) => (uint)effectIndex < (uint)entries.Length ? entries[(int)effectIndex] : null;
         public static void SetEntries(EffectDef[] newEntries) => entries = newEntries;
+
+        // Built at startup from the loaded content: each effect's prefab, an inactive template with its particles.
+        [SystemInitializer] private static void Init() =>
+            SetEntries(ContentManager.Index("Effect").Keys.Select(name => new EffectDef { prefab = Template(name) }).ToArray());
+
+        internal static GameObject Template(string name)
+        {
+            var template = new GameObject(name);
+            template.SetActive(false);
+            var main = template.AddComponent<ParticleSystem>().main;
+            main.cullingMode = ParticleSystemCullingMode.AlwaysSimulate;
+            return template;
+        }
     }
 
     public static partial class ProjectileCatalog
@@ -70,6 +85,16 @@ namespace RoR2
         public static ProjectileController GetProjectilePrefabProjectileControllerComponent(int projectileIndex) =>
             (uint)projectileIndex < (uint)projectilePrefabs.Length ? projectilePrefabs[projectileIndex].GetComponent<ProjectileController>() : null;
         public static void SetProjectilePrefabs(GameObject[] newProjectilePrefabs) => projectilePrefabs = newProjectilePrefabs;
+
+        // Built at startup from the loaded content: each projectile's inactive prefab, with its ghost's template.
+        [SystemInitializer] private static void Init() =>
+            SetProjectilePrefabs(ContentManager.Index("Projectile").Keys.Select(name =>
+            {
+                var prefab = new GameObject(name);
+                prefab.SetActive(false);
+                prefab.AddComponent<ProjectileController>().ghostPrefab = EffectCatalog.Template(name + "Ghost");
+                return prefab;
+            }).ToArray());
     }
 }
 

@@ -205,8 +205,8 @@ namespace RoR2.ContentManagement
         // The game's content: each pack's assets, named "<Kind>.<Name>".
         private static readonly (string identifier, string[] assets)[] gameContent =
         {
-            ("RoR2.BaseContent", new[] { "Body.Commando", "Body.Huntress", "Body.Engi", "Buff.Slow", "Buff.Bleeding", "Survivor.Commando", "Survivor.Huntress", "Survivor.Engi" }),
-            ("RoR2.RoR2Content", new[] { "Body.Beetle", "Body.Lemurian", "Body.Wisp", "Body.Golem", "Body.Jellyfish", "Body.Titan", "Buff.Cloak", "Buff.Warbanner", "Buff.OnFire", "Buff.Poisoned", "Survivor.Mage", "Survivor.Merc", "Survivor.Toolbot", "Survivor.Treebot", "Survivor.Loader", "Survivor.Croco", "Survivor.Captain" }),
+            ("RoR2.BaseContent", new[] { "Body.Commando", "Body.Huntress", "Body.Engi", "Buff.Slow", "Buff.Bleeding", "Survivor.Commando", "Survivor.Huntress", "Survivor.Engi", "Effect.MuzzleflashCommando", "Effect.OmniExplosionVFX", "Projectile.CommandoGrenadeProjectile" }),
+            ("RoR2.RoR2Content", new[] { "Body.Beetle", "Body.Lemurian", "Body.Wisp", "Body.Golem", "Body.Jellyfish", "Body.Titan", "Buff.Cloak", "Buff.Warbanner", "Buff.OnFire", "Buff.Poisoned", "Survivor.Mage", "Survivor.Merc", "Survivor.Toolbot", "Survivor.Treebot", "Survivor.Loader", "Survivor.Croco", "Survivor.Captain", "Effect.WispDeathEffect", "Projectile.LemurianBigFireball" }),
             ("RoR2.DLC1Content", new[] { "Body.VoidJailer", "Body.Larva", "Body.Gup", "Buff.Fracture", "Buff.VoidFog", "Survivor.Railgunner", "Survivor.VoidSurvivor" }),
         };
         private static readonly List<ContentPack> loadedContentPacks = new List<ContentPack>();

@@ -37,9 +37,10 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t) => Engine.Destroy(obj);
         public static void DestroyImmediate(Object obj) => Engine.Destroy(obj);
         public static void DontDestroyOnLoad(Object target) { }
-        public static Object[] FindObjectsOfType(Type type) => Engine.Behaviours().Where(type.IsInstanceOfType).Cast<Object>().ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => Engine.Behaviours().OfType<T>().ToArray();
-        public static T FindObjectOfType<T>() where T : Object => Engine.Behaviours().OfType<T>().FirstOrDefault();
+        // behaviours on active objects only, as in Unity
+        public static Object[] FindObjectsOfType(Type type) => Engine.Behaviours().Where(b => b.gameObject.activeInHierarchy && type.IsInstanceOfType(b)).Cast<Object>().ToArray();
+        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     public sealed partial class GameObject : Object

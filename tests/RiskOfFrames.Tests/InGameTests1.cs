@@ -188,6 +188,12 @@ namespace RiskOfFrames.Tests
         public void Culling_EffectAndGhostTemplatesPauseOffscreen_AndSwitchedOffAreRestored()
         {
             var feature = GameFixture.Feature("Offscreen Culling");
+            var gameEffects = Enumerable.Range(0, EffectCatalog.effectCount).Select(i => EffectCatalog.GetEffectDef((EffectIndex)i)).ToArray();
+            var gameProjectiles = Enumerable.Range(0, ProjectileCatalog.projectilePrefabCount).Select(i => ProjectileCatalog.GetProjectilePrefabProjectileControllerComponent(i).gameObject).ToArray();
+            // the game's own templates, paused when loading finished
+            Assert.Equal((3, 2), (gameEffects.Length, gameProjectiles.Length));
+            Assert.All(gameEffects.Select(e => e.prefab).Concat(gameProjectiles.Select(p => p.GetComponent<ProjectileController>().ghostPrefab)),
+                t => Assert.Equal(ParticleSystemCullingMode.Pause, t.GetComponent<ParticleSystem>().main.cullingMode));
             ParticleSystem effect = Particles(new GameObject("effect"), ParticleSystemCullingMode.AlwaysSimulate),
                 ghost = Particles(new GameObject("ghost"), ParticleSystemCullingMode.AlwaysSimulate),
                 pausedByGame = Particles(new GameObject("pausedByGame"), ParticleSystemCullingMode.Pause);
@@ -209,8 +215,8 @@ namespace RiskOfFrames.Tests
             }
             finally
             {
-                EffectCatalog.SetEntries(new EffectDef[0]);
-                ProjectileCatalog.SetProjectilePrefabs(new GameObject[0]);
+                EffectCatalog.SetEntries(gameEffects);
+                ProjectileCatalog.SetProjectilePrefabs(gameProjectiles);
                 feature.Toggle.Value = true;
             }
         }

@@ -81,8 +81,8 @@ namespace RiskOfFrames.Tests
         [Fact]
         public void FastSystemInitializers_RunUnderTheRaisedBudget()
         {
-            Assert.Matches(@"System initializers: 3 ran in \d+ frames \(frame budget 100 ms\)", launches.First);
-            Assert.Matches(@"System initializers: 3 ran in \d+ frames \(frame budget 22 ms\)", launches.Second);
+            Assert.Matches(@"System initializers: 5 ran in \d+ frames \(frame budget 100 ms\)", launches.First);
+            Assert.Matches(@"System initializers: 5 ran in \d+ frames \(frame budget 22 ms\)", launches.Second);
         }
 
         [Fact]
@@ -122,7 +122,7 @@ namespace RiskOfFrames.Tests
             Assert.StartsWith("live/scanned 0/1: ", first);
             Assert.Equal(first.Replace("live/scanned 0/1", "cached/none 1/0"), Scans(launches.Second));
             Assert.Equal(first, Scans(launches.Third));
-            Assert.Contains("System initializers: 3 ran", launches.Second);
+            Assert.Contains("System initializers: 5 ran", launches.Second);
             Assert.True(File.Exists(Path.Combine(launches.Game, "BepInEx", "cache", "RiskOfFrames-scancache.txt")));
         }
 
