@@ -13,14 +13,14 @@ using Xunit;
 
 namespace RiskOfFrames.Tests
 {
-    // Three launches of the example on one game folder: the first with the user's fps_max / vsync_count saved in the
+    // Four launches of the example on one game folder: the first with the user's fps_max / vsync_count saved in the
     // game's config.cfg; the next with the loading-screen features switched off in the mod's config; the third after
-    // two mods were updated (CustomEmotesAPI, RiskOfFrames) and the patcher was removed.
+    // two mods were updated (CustomEmotesAPI, RiskOfFrames) and the patcher was removed; a fourth on a damaged scan cache.
     public sealed class StartupLaunches : IDisposable
     {
         public static readonly string[] LoadingFeatures = { "Uncapped Loading Screen", "Draw Loading Screen Less Often", "Fast Content Loading", "Fast System Initializers", "Faster Loading Uploads", "Skip Splash And Intro" };
         public readonly string Game = Launch.NewGameFolder();
-        public readonly string First, Second, Third;
+        public readonly string First, Second, Third, Fourth;
 
         public StartupLaunches()
         {
@@ -38,6 +38,10 @@ namespace RiskOfFrames.Tests
             }
             File.Delete(Path.Combine(Game, "BepInEx", "patchers", "RiskOfFrames.Early.dll"));
             Third = Launch.Run(Game);
+            // the right header, but member records that no longer resolve
+            string cache = Path.Combine(Game, "BepInEx", "cache", "RiskOfFrames-scancache.txt");
+            File.WriteAllLines(cache, File.ReadAllLines(cache).Select(l => l.StartsWith("M|") ? "M|0|0|" + l.Split('|')[3] : l));
+            Fourth = Launch.Run(Game);
         }
 
         public void Dispose() => Directory.Delete(Game, true);
@@ -122,6 +126,7 @@ namespace RiskOfFrames.Tests
             Assert.StartsWith("live/scanned 0/1: ", first);
             Assert.Equal(first.Replace("live/scanned 0/1", "cached/none 1/0"), Scans(launches.Second));
             Assert.Equal(first, Scans(launches.Third));
+            Assert.Equal(first.Replace("live/scanned 0/1", "cached/scanned 1/0"), Scans(launches.Fourth));
             Assert.Contains("System initializers: 5 ran", launches.Second);
             Assert.True(File.Exists(Path.Combine(launches.Game, "BepInEx", "cache", "RiskOfFrames-scancache.txt")));
         }
