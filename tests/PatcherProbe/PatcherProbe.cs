@@ -1,6 +1,7 @@
 // Test helper plugin: as a mod does, opens the bundles next to it, two embedded in it (from memory, from a stream) and its own Addressables
 // bundles (aa/); logs the engine state the patcher's startup tweaks change, whether a late config save reaches the file, and the game's item
-// display prefabs; after loading, loads the stages' scene bundles as the game does on demand.
+// display prefabs; holds the memory its config asks for during startup; after loading, loads the stages' scene bundles as the game
+// does on demand.
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -16,6 +17,7 @@ public class PatcherProbe : BaseUnityPlugin
 {
     private ConfigEntry<int> lateSave;
     private int framesLoaded;
+    private static byte[] held;
 
     private void Awake()
     {
@@ -29,12 +31,14 @@ public class PatcherProbe : BaseUnityPlugin
         if (Directory.Exists(own))
             foreach (string file in Directory.GetFiles(own, "*.bundle")) LogBundle("aa/" + Path.GetFileName(file), Addressables.LoadBundle(file));
         lateSave = Config.Bind("Probe", "Late Save", 0, "written after startup");
+        held = new byte[Config.Bind("Probe", "Held During Startup (MB)", 0, "memory held while the game starts up").Value << 20];
     }
 
     private void Update()
     {
         if (!RoR2Application.loadFinished || ++framesLoaded != 5) return;
         LogState("after startup");
+        held = null;
         lateSave.Value = Time.frameCount;
         Logger.LogInfo("Probe: late save on disk: " + File.ReadAllText(Config.ConfigFilePath).Contains("Late Save = " + Time.frameCount));
         var rules = new[] { "RoR2/Base/Commando/idrsCommando.asset", "RoR2/Base/Huntress/idrsHuntress.asset" }

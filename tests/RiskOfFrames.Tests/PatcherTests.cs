@@ -93,18 +93,22 @@ namespace RiskOfFrames.Tests
             Assert.Equal(on, Regex.IsMatch(log, @"Garbage collection resumed after [\d.]+s \(startup finished\)"));
         }
 
-        // A memory limit the file doesn't hold, or one under 1024 MB, leaves the default (5120 MB, capped).
+        // A memory limit the file doesn't hold, or one under 1024 MB, leaves the default (5120 MB, capped). A heap past the
+        // limit during startup (the test plugin holds that much) resumes collection before startup has finished.
         [Theory]
-        [InlineData("2048", 2048)]
-        [InlineData("512", 5120)]
-        [InlineData(null, 5120)]
-        public void Settings_MemoryLimitFromTheConfigFile_DefaultWhenAbsentOrUnder1024(string limit, long expected)
+        [InlineData("2048", 2048, 0)]
+        [InlineData("512", 5120, 0)]
+        [InlineData(null, 5120, 0)]
+        [InlineData("1024", 1024, 1100)]
+        public void Settings_MemoryLimitFromTheConfigFile_DefaultWhenAbsentOrUnder1024(string limit, long expected, int heldMb)
         {
             string config = Launch.Config(game);
             if (limit != null) Launch.SetConfig(game, "Startup Memory Limit (MB)", limit);
             else File.WriteAllLines(config, File.ReadAllLines(config).Where(l => !l.StartsWith("Startup Memory Limit")));
+            File.WriteAllText(Path.Combine(game, "BepInEx", "config", "test.PatcherProbe.cfg"), "[Probe]\nHeld During Startup (MB) = " + heldMb + "\n");
             string log = Launch.Run(game);
             Assert.Matches(@"Garbage collection paused for startup \(heap \d+ MB, limit " + Capped(expected) + " MB\\)", log);
+            Assert.Contains(heldMb > 0 ? "(memory limit reached); heap" : "(startup finished); heap", log);
         }
 
         // A bundle changed since it was recorded has another CRC: its prefetch fails and the game loads it itself. A stage's
