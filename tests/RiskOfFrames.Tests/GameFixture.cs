@@ -12,7 +12,7 @@ namespace RiskOfFrames.Tests
 {
     // The game as the example starts it, in this process: a new game folder, the plugin put on a GameObject the way the
     // chainloader does (so Plugin.Awake runs), then the stand-in game started up until loading has finished.
-    public sealed class GameFixture
+    public sealed class GameFixture : IDisposable
     {
         public string Root { get; } = Path.Combine(Path.GetTempPath(), "rof-game-" + Guid.NewGuid().ToString("N"));
 
@@ -29,6 +29,8 @@ namespace RiskOfFrames.Tests
             for (int i = 0; i < 100000 && !RoR2.RoR2Application.loadFinished; i++) Engine.Frame();
             Frames(3);
         }
+
+        public void Dispose() => Directory.Delete(Root, true);
 
         internal static Feature Feature(string name) => Plugin.Features.First(f => f.Name == name);
 
