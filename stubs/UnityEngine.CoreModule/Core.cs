@@ -34,13 +34,10 @@ namespace UnityEngine
         public override int GetHashCode() => instanceId;
 
         public static void Destroy(Object obj) => Engine.Destroy(obj);
-        public static void Destroy(Object obj, float t) => Engine.Destroy(obj);
-        public static void DestroyImmediate(Object obj) => Engine.Destroy(obj);
         public static void DontDestroyOnLoad(Object target) { }
         // behaviours on active objects only, as in Unity
         public static Object[] FindObjectsOfType(Type type) => Engine.Behaviours().Where(b => b.gameObject.activeInHierarchy && type.IsInstanceOfType(b)).Cast<Object>().ToArray();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     public sealed partial class GameObject : Object
@@ -94,7 +91,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public string tag { get; set; } = "Untagged";
 
         public T GetComponent<T>() => gameObject.components.OfType<T>().FirstOrDefault(c => (c as Object));
         public Component GetComponent(Type type) => gameObject.components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
@@ -132,7 +128,6 @@ namespace UnityEngine
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 localPosition { get => parent == null ? position : position - parent.position; set => position = parent == null ? value : parent.position + value; }
-        public Vector3 forward => rotation * Vector3.forward;
         public int childCount => children.Count;
         public Transform root => parent == null ? this : parent.root;
         public Transform GetChild(int index) => children[index];
@@ -175,15 +170,13 @@ namespace UnityEngine
             c.Step();   // like Unity, runs to the first yield at once
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { routine.done = true; coroutines.Remove(routine); }
-        public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; coroutines.Clear(); }
         public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
 
     // Steps an IEnumerator: null waits a frame, a nested IEnumerator runs to its end first, an AsyncOperation or
-    // a Coroutine is waited for, a WaitForSeconds waits on Time.time.
+    // a Coroutine is waited for.
     public sealed partial class Coroutine : YieldInstruction
     {
         private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
@@ -216,25 +209,9 @@ namespace UnityEngine
             {
                 case AsyncOperation op: return op.isDone;
                 case Coroutine c: return c.done;
-                case WaitForSeconds w: return Time.time >= w.until;
-                case CustomYieldInstruction y: return !y.keepWaiting;
                 default: return true;
             }
         }
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float until;
-        public WaitForSeconds(float seconds) => until = Time.time + seconds;
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
     }
 
     // Completed by whoever started it (Complete), or by a check the engine polls each frame (the stand-ins' loads).
@@ -246,8 +223,6 @@ namespace UnityEngine
         public AsyncOperation() => Engine.Track(this);
         public bool isDone { get { if (!isComplete && poll != null && poll()) Complete(); return isComplete; } }
         public float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed
         {
             add { if (isDone) value(this); else completedHandlers += value; }
@@ -271,27 +246,21 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedTime { get; internal set; }
-        public static float fixedUnscaledTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
         // the player loop's own clock: the frame times it was given, unscaled
         public static float realtimeSinceStartup => unscaledTime;
-        public static bool inFixedTimeStep { get; internal set; }
     }
 
     public static partial class Application
     {
         public static event Action quitting;
         public static int targetFrameRate { get; set; } = -1;
-        public static bool isPlaying => true;
-        public static string productName { get; set; } = "Risk of Rain 2";
         // Set by the host to <game folder>/<process name>_Data.
         public static string dataPath { get; set; } = "";
         public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
-        public static string persistentDataPath => dataPath;
         internal static void RaiseQuitting() => quitting?.Invoke();
-        public static void Quit() => Engine.Quit();
     }
 
     public static partial class Debug
@@ -329,14 +298,11 @@ namespace UnityEngine
             Time.time += Time.deltaTime;
             foreach (var b in Behaviours())
                 if (b.isActiveAndEnabled && !b.started) { b.started = true; Invoke(b, "Start"); }
-            Time.inFixedTimeStep = true;
             while (Time.fixedTime + Time.fixedDeltaTime <= Time.time && Time.fixedDeltaTime > 0f)
             {
                 Time.fixedTime += Time.fixedDeltaTime;
-                Time.fixedUnscaledTime += Time.fixedDeltaTime;
                 Send("FixedUpdate", b => b.started);
             }
-            Time.inFixedTimeStep = false;
             foreach (var b in Behaviours())
                 if (b.isActiveAndEnabled && !b.started) { b.started = true; Invoke(b, "Start"); }
             Send("Update", b => b.started);
@@ -455,26 +421,14 @@ namespace UnityEngine
 
     public static partial class Mathf
     {
-        public const float PI = (float)Math.PI;
         public const float Epsilon = float.Epsilon;
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
-        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float Min(float a, float b) => Math.Min(a, b);
-        public static float Max(float a, float b) => Math.Max(a, b);
-        public static float Abs(float f) => Math.Abs(f);
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
-    }
-
-    public partial struct Vector2
-    {
-        public float x, y;
-        public Vector2(float x, float y) { this.x = x; this.y = y; }
     }
 
     public partial struct Vector3 : IEquatable<Vector3>
@@ -483,8 +437,6 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 zero => new Vector3(0, 0, 0);
         public static Vector3 one => new Vector3(1, 1, 1);
-        public static Vector3 forward => new Vector3(0, 0, 1);
-        public static Vector3 up => new Vector3(0, 1, 0);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
         public Vector3 normalized => magnitude > 1E-05f ? this / magnitude : zero;
@@ -496,8 +448,6 @@ namespace UnityEngine
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.9999994E-11f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
         public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;
         public override bool Equals(object other) => other is Vector3 v && Equals(v);
@@ -522,13 +472,6 @@ namespace UnityEngine
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity => new Quaternion(0, 0, 0, 1);
-        public static Vector3 operator *(Quaternion q, Vector3 v)
-        {
-            var u = new Vector3(q.x, q.y, q.z);
-            var t = 2f * Cross(u, v);
-            return v + q.w * t + Cross(u, t);
-        }
-        private static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
         {
             t = Mathf.Clamp01(t);
