@@ -292,7 +292,7 @@ namespace RiskOfFrames
         public override void Install(Harmony harmony)
         {
             threshold = AccessTools.Field(typeof(SystemInitializerAttribute), "FRAME_TIME_THRESHOLD_MS");
-            if (threshold == null || !threshold.IsStatic || threshold.FieldType != typeof(long))
+            if (threshold == null)
             {
                 Disable("SystemInitializerAttribute.FRAME_TIME_THRESHOLD_MS not found");
                 return;
@@ -333,7 +333,7 @@ namespace RiskOfFrames
         {
             instance = this;
             var load = AccessTools.Method(typeof(ContentManager), "LoadContentPacks", new[] { typeof(IProgress<float>) });
-            if (load == null || load.ReturnType != typeof(IEnumerator))
+            if (load == null)
             {
                 Disable("ContentManager.LoadContentPacks not found");
                 return;

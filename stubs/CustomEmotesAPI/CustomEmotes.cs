@@ -29,10 +29,7 @@ public partial class EmoteConstraint : MonoBehaviour
     public void DeactivateConstraints() => constraintActive = false;
 }
 
-public partial class CustomAnimationClip
-{
-    public string name;
-}
+public partial class CustomAnimationClip { }
 
 // a1 is the model's own animator, a2 the emote skeleton's; a2 rests in its "none" state while nobody emotes.
 public partial class BoneMapper : MonoBehaviour

@@ -14,9 +14,9 @@ using UnityEngine;
 namespace RoR2
 {
     [Flags]
-    public enum ConVarFlags { None = 0, Archive = 4, Engine = 16 }
+    public enum ConVarFlags { Archive = 4, Engine = 16 }
 
-    // Marks a static method returning IEnumerable<BaseConVar> whose console variables are registered too.
+    // Marks a static method that returns more console variables (IEnumerable<BaseConVar>).
     [AttributeUsage(AttributeTargets.Method)]
     public sealed partial class ConVarProviderAttribute : Attribute { }
 
@@ -51,20 +51,16 @@ namespace RoR2
         public int conVarCount => allConVars.Count;
         public int archiveConVarCount => archiveConVars.Count;
 
-        // The game's own registration (RoR2BepInExPack replaces it): every static console variable and provider of
-        // the opted-in assemblies, then engine variables take their value as default and the others their default.
+        // The game's own registration (RoR2BepInExPack replaces it): every static console variable of the opted-in
+        // assemblies, then engine variables take their value as default and the others their default.
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void InitConVars()
         {
             const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
             foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetCustomAttribute<HG.Reflection.SearchableAttribute.OptInAttribute>() != null))
                 foreach (Type type in assembly.GetTypes())
-                {
                     foreach (FieldInfo field in type.GetFields(flags).Where(f => f.FieldType.IsSubclassOf(typeof(BaseConVar))))
                         RegisterConVarInternal((BaseConVar)field.GetValue(null));
-                    foreach (MethodInfo method in type.GetMethods(flags).Where(m => m.GetCustomAttribute<ConVarProviderAttribute>() != null))
-                        foreach (BaseConVar conVar in (IEnumerable<BaseConVar>)method.Invoke(null, null)) RegisterConVarInternal(conVar);
-                }
             foreach (BaseConVar conVar in allConVars.Values)
             {
                 if ((conVar.flags & ConVarFlags.Engine) != 0) conVar.defaultValue = conVar.GetString();
@@ -145,14 +141,12 @@ namespace RoR2.ConVar
         public string name;
         public ConVarFlags flags;
         public string defaultValue;
-        public string helpText;
 
         protected BaseConVar(string name, ConVarFlags flags, string defaultValue, string helpText)
         {
             this.name = name;
             this.flags = flags;
             this.defaultValue = defaultValue;
-            this.helpText = helpText;
         }
 
         public void AttemptSetString(string newValue)

@@ -8,7 +8,7 @@ namespace RoR2
 {
     public partial class Corpse : MonoBehaviour
     {
-        public enum DisposalMode { Hard, OutOfSight }
+        public enum DisposalMode { OutOfSight = 1 }
 
         private static readonly List<Corpse> instancesList = new List<Corpse>();
         // From the game's corpse limit setting.

@@ -6,9 +6,9 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum TeamIndex : sbyte { None = -1, Neutral, Player, Monster, Lunar, Void, Count }
+    public enum TeamIndex : sbyte { None = -1, Player = 1, Monster = 2 }
 
-    public enum DamageColorIndex : byte { Default, Heal, Item, Bleed, CritHeal, Poison, WeakPoint, Count }
+    public enum DamageColorIndex : byte { Default, Heal, Bleed = 3, Count = 7 }
 
     public static partial class DamageColor
     {

@@ -135,7 +135,6 @@ namespace RoR2.Projectile
         public float positionTransmitInterval = 1f / 30f;
         // The pose the server last set for its clients.
         public Vector3 serverPosition;
-        public Quaternion serverRotation = Quaternion.identity;
         private bool hasEffectiveAuthority;
         private Rigidbody rb;
         private NetworkLerpedVector3 interpolatedPosition;
@@ -158,14 +157,12 @@ namespace RoR2.Projectile
         public void SetValuesFromTransform()
         {
             serverPosition = transform.position;
-            serverRotation = transform.rotation;
         }
 
         // A client receives the server's pose (the game reads it from the network message).
         public void OnDeserialize(Vector3 position, Quaternion rotation)
         {
             serverPosition = position;
-            serverRotation = rotation;
             interpolatedPosition.PushValue(position);
             interpolatedRotation.PushValue(rotation);
         }

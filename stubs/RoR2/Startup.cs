@@ -20,16 +20,11 @@ namespace RoR2
 {
     public partial class RoR2Application : MonoBehaviour
     {
-        public static RoR2Application instance { get; private set; }
         public static bool loadFinished { get; private set; }
         public static event Action onLoad;
         private int loadingFrames, loadingFramesDrawn;
 
-        private void Awake()
-        {
-            instance = this;
-            DontDestroyOnLoad(gameObject);
-        }
+        private void Awake() => DontDestroyOnLoad(gameObject);
 
         private void Start() => StartCoroutine(InitializeGameRoutine());
 

@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum VisibilityLevel { Invisible, Cloaked, Revealed, Visible }
+    public enum VisibilityLevel { Cloaked = 1, Visible = 3 }
 
     public partial struct LayerIndex
     {

@@ -102,7 +102,6 @@ namespace UnityEngine
 
     public partial class Object
     {
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
         // A copy of the object's whole hierarchy, put under parent at the original's local position; references
         // inside the copied hierarchy point into the copy. Its behaviours wake once the copy is complete.

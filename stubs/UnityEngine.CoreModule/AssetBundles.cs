@@ -31,19 +31,13 @@ namespace UnityEngine
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static AssetBundle LoadFromMemory(byte[] binary) => Open(Check(binary, 0, "memory"), "memory");
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static AssetBundle LoadFromMemory(byte[] binary, uint crc) => Open(Check(binary, crc, "memory"), "memory");
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static AssetBundle LoadFromStream(Stream stream) => LoadFromStreamInternal(stream, 0);
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static AssetBundle LoadFromStream(Stream stream, uint crc) => LoadFromStreamInternal(stream, crc);
-
-        private static AssetBundle LoadFromStreamInternal(Stream stream, uint crc)
+        public static AssetBundle LoadFromStream(Stream stream)
         {
             var copy = new MemoryStream();
             stream.CopyTo(copy);
-            return Open(Check(copy.ToArray(), crc, "stream"), "stream");
+            return Open(Check(copy.ToArray(), 0, "stream"), "stream");
         }
 
         // Unloading closes the bundle: its name can be opened again, and the object tests false.

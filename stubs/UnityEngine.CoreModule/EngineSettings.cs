@@ -5,13 +5,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ThreadPriority { Low = 0, BelowNormal = 1, Normal = 2, High = 4 }
+    public enum ThreadPriority { BelowNormal = 1, High = 4 }
 
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
 
-    public enum StackTraceLogType { None = 0, ScriptOnly = 1, Full = 2 }
+    public enum StackTraceLogType { None = 0, ScriptOnly = 1 }
 
-    public enum RenderingThreadingMode { Direct = 0, SingleThreaded = 1, MultiThreaded = 2, LegacyJobified = 3, NativeGraphicsJobs = 4, NativeGraphicsJobsWithoutRenderThread = 5 }
+    public enum RenderingThreadingMode { MultiThreaded = 2 }
 
     public static partial class Application
     {
@@ -50,7 +50,7 @@ namespace UnityEngine.Scripting
 {
     public static partial class GarbageCollector
     {
-        public enum Mode { Disabled = 0, Enabled = 1, Manual = 2 }
+        public enum Mode { Disabled = 0, Enabled = 1 }
 
         public static Mode GCMode { get; set; } = Mode.Enabled;
     }

@@ -17,7 +17,6 @@ namespace UnityEngine.Networking
         public static bool active { get; set; }
         public static ReadOnlyCollection<NetworkConnection> connections { get; } = connectionList.AsReadOnly();
         public static void AddConnection(NetworkConnection conn) => connectionList.Add(conn);
-        public static void RemoveConnection(NetworkConnection conn) => connectionList.Remove(conn);
         public static void Reset() { active = false; connectionList.Clear(); }
     }
 

@@ -4,16 +4,16 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
+    public enum ParticleSystemCullingMode { Automatic = 0, Pause = 2, AlwaysSimulate = 3 }
 
-    public enum ParticleSystemCustomData { Custom1, Custom2 }
+    public enum ParticleSystemCustomData { Custom1 }
 
     public partial class ParticleSystem : Component
     {
         private readonly List<Particle> particles = new List<Particle>();
-        private readonly List<Vector4>[] customData = { new List<Vector4>(), new List<Vector4>() };
+        private readonly List<Vector4>[] customData = { new List<Vector4>() };
         private ParticleSystemCullingMode cullingMode = ParticleSystemCullingMode.Automatic;
-        private int maxParticles = 1000;
+        private readonly int maxParticles = 1000;
 
         public MainModule main => new MainModule(this);
         public int particleCount => particles.Count;
@@ -23,7 +23,6 @@ namespace UnityEngine
             private readonly ParticleSystem system;
             internal MainModule(ParticleSystem system) => this.system = system;
             public ParticleSystemCullingMode cullingMode { get => system.cullingMode; set => system.cullingMode = value; }
-            public int maxParticles { get => system.maxParticles; set => system.maxParticles = value < 0 ? 0 : value; }
         }
 
         public partial struct EmitParams
@@ -54,12 +53,6 @@ namespace UnityEngine
             int n = System.Math.Min(buffer.Length, particles.Count);
             particles.CopyTo(0, buffer, 0, n);
             return n;
-        }
-
-        public void Clear()
-        {
-            particles.Clear();
-            foreach (var data in customData) data.Clear();
         }
 
         // One entry per live particle, in particle order.

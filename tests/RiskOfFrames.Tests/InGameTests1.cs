@@ -255,37 +255,56 @@ namespace RiskOfFrames.Tests
         }
 
         private static readonly List<bool> originalRan = new List<bool>();
-        private static void RecordRun(bool __runOriginal) => originalRan.Add(__runOriginal);
+        private static BoneMapper recorded;
+        private static void RecordRun(BoneMapper __instance, bool __runOriginal) { if (__instance == recorded) originalRan.Add(__runOriginal); }
+
+        private static BoneMapper NewMapper(string name, string model, bool jank)
+        {
+            var mapper = new GameObject(name).AddComponent<BoneMapper>();
+            mapper.a1 = new GameObject("a1", typeof(Animator)).GetComponent<Animator>();
+            mapper.a1.enabled = false;
+            mapper.a2 = new GameObject("a2", typeof(Animator)).GetComponent<Animator>();
+            mapper.a2.transform.SetParent(new GameObject(model).transform);
+            mapper.a2.Play("none", 1f, loop: true);
+            mapper.twopart = true;
+            mapper.jank = jank;
+            return mapper;
+        }
 
         // a2 starts enabled, so the first frame is the original's (it rests a2); the idle frames after are the feature's.
+        // Idle mappers under Bastian and mdlAssassin switch a1 as the original does, whether the feature is on or off.
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
         public void Emotes_TwoPartThingWhileIdleIsTheFeaturesWork_WhileEmotingTheOriginals(bool emoting)
         {
+            var feature = GameFixture.Feature("CustomEmotesAPI Idle Cost");
             var harmony = new Harmony("RiskOfFrames.Tests.TwoPartThing");
             harmony.Patch(AccessTools.Method(typeof(BoneMapper), "TwoPartThing"), postfix: new HarmonyMethod(typeof(InGameTests1), nameof(RecordRun)));
-            var model = new GameObject("mdlCommando", typeof(InverseKinematics));
-            var ik = model.GetComponent<InverseKinematics>();
+            var mapper = recorded = NewMapper("mapper", "mdlCommando", jank: true);
+            var ik = mapper.a2.transform.parent.gameObject.AddComponent<InverseKinematics>();
             ik.enabled = false;
-            var mapper = new GameObject("mapper").AddComponent<BoneMapper>();
-            mapper.a1 = new GameObject("a1", typeof(Animator)).GetComponent<Animator>();
-            mapper.a1.enabled = false;
-            mapper.a2 = new GameObject("a2", typeof(Animator)).GetComponent<Animator>();
-            mapper.a2.transform.SetParent(model.transform);
-            mapper.a2.Play("none", 1f, loop: true);
-            mapper.twopart = mapper.jank = true;
-            if (emoting) mapper.currentClip = new CustomAnimationClip { name = "Dance" };
+            var named = new[] { NewMapper("bastian", "Bastian", jank: false), NewMapper("assassin", "mdlAssassin", jank: true) };
+            if (emoting) mapper.currentClip = new CustomAnimationClip();
             originalRan.Clear();
             try
             {
                 GameFixture.Frames(3);
                 Assert.Equal(emoting ? new[] { true, true, true } : new[] { true, false, false }, originalRan);
                 Assert.Equal((!emoting, emoting, !emoting, !emoting), (mapper.a1.enabled, mapper.a2.enabled, ik.enabled, mapper.oneFrameAnimatorLeeWay));
+                foreach (bool on in new[] { true, false })
+                {
+                    feature.Toggle.Value = on;
+                    foreach (var m in named) m.a1.enabled = false;
+                    GameFixture.Frames(1);
+                    Assert.Equal((true, false), (named[0].a1.enabled, named[1].a1.enabled));
+                }
             }
             finally
             {
-                foreach (var go in new[] { model, mapper.gameObject, mapper.a1.gameObject }) Object.Destroy(go);
+                feature.Toggle.Value = true;
+                foreach (var m in named.Append(mapper))
+                    foreach (var go in new[] { m.a2.transform.parent.gameObject, m.gameObject, m.a1.gameObject }) Object.Destroy(go);
                 GameFixture.Frames(1);
                 harmony.UnpatchAll(harmony.Id);
             }

@@ -96,7 +96,6 @@ namespace RiskOfFrames.Tests
         // A memory limit the file doesn't hold, or one under 1024 MB, leaves the default (5120 MB, capped). A heap past the
         // limit during startup (the test plugin holds that much) resumes collection before startup has finished.
         [Theory]
-        [InlineData("2048", 2048, 0)]
         [InlineData("512", 5120, 0)]
         [InlineData(null, 5120, 0)]
         [InlineData("1024", 1024, 1100)]

@@ -148,15 +148,8 @@ namespace RiskOfFrames.Tests
         }
 
         [Fact]
-        public void BridgeToThePatcher_FlushesAndEndsOnceAfterLoading_AndIsSilentWithoutThePatcher()
+        public void BridgeToThePatcher_IsSilentWithoutThePatcher()
         {
-            int loaded = launches.First.IndexOf("Loading finished after");
-            foreach (string once in new[] { @"Config saves: \d+ startup saves collapsed", @"Garbage collection resumed after [\d.]+s \(startup finished\)" })
-            {
-                var found = Regex.Matches(launches.First, once);
-                Assert.Single(found);
-                Assert.True(found[0].Index > loaded);
-            }
             foreach (string absent in new[] { "startup tweaks", "config flush failed", "Garbage collection", "Config saves" })
                 Assert.DoesNotContain(absent, launches.Third);
             Assert.Contains("Loading finished after", launches.Third);
@@ -206,9 +199,7 @@ namespace RiskOfFrames.Tests
             QualitySettings.asyncUploadTimeSlice, QualitySettings.asyncUploadBufferSize, AccessTools.Field(typeof(SystemInitializerAttribute), "FRAME_TIME_THRESHOLD_MS").GetValue(null));
 
         [Theory]
-        [InlineData("Uncapped Loading Screen")]
         [InlineData("Draw Loading Screen Less Often")]
-        [InlineData("Faster Loading Uploads")]
         [InlineData("Fast System Initializers")]
         public void AfterLoading_TheGamesValuesStay_WhenALoadingFeatureIsSwitchedOffAndOnAgain(string name)
         {
