@@ -47,6 +47,10 @@ namespace RiskOfFrames.Early
         static readonly HashSet<string> recorded =
             new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
+        // Held for every use of the two tables, the counters and the new list, since bundles may
+        // load on several threads at once.
+        static readonly object gate = new object();
+
         /// <summary>
         /// Cleared by Finish, after which nothing more is recorded and Finish itself does nothing
         /// on a second call.
@@ -186,8 +190,13 @@ namespace RiskOfFrames.Early
 
             // The entry is removed once claimed, so a second load of the same path runs the
             // original method and does not get the same bundle twice.
-            if (!(prefetched.TryGetValue(key, out var holder) && holder is AssetBundleCreateRequest req)) return true;
-            prefetched.Remove(key);
+            AssetBundleCreateRequest req;
+            lock (gate)
+            {
+                if (!(prefetched.TryGetValue(key, out var holder) && holder is AssetBundleCreateRequest r)) return true;
+                prefetched.Remove(key);
+                req = r;
+            }
 
             // Reading assetBundle before the request has finished makes the load complete
             // synchronously.
@@ -196,7 +205,7 @@ namespace RiskOfFrames.Early
             if (!bundle) return true;
 
             result = bundle;
-            served++;
+            lock (gate) served++;
             return false;
         }
 
@@ -212,11 +221,14 @@ namespace RiskOfFrames.Early
                 // Only bundles under the plugins folder are recorded; game bundles are not
                 // prefetched.
                 if (!full.StartsWith(pluginsPath, StringComparison.OrdinalIgnoreCase)) return;
-                if (!recorded.Add(full)) return;
+                lock (gate)
+                {
+                    if (!recording || !recorded.Add(full)) return;
 
-                // The stamp is taken now, after the load, so next launch compares against the file
-                // as it was when it loaded.
-                File.AppendAllText(newListPath, full + "|" + Stamp(full) + "\n");
+                    // The stamp is taken now, after the load, so next launch compares against the
+                    // file as it was when it loaded.
+                    File.AppendAllText(newListPath, full + "|" + Stamp(full) + "\n");
+                }
             }
             catch { }
         }
@@ -243,14 +255,19 @@ namespace RiskOfFrames.Early
             pendingKey = key;
             pendingBytes = bytes;
 
-            if (!(prefetched.TryGetValue(key, out var holder) && holder is AssetBundleCreateRequest req)) return true;
-            prefetched.Remove(key);
+            AssetBundleCreateRequest req;
+            lock (gate)
+            {
+                if (!(prefetched.TryGetValue(key, out var holder) && holder is AssetBundleCreateRequest r)) return true;
+                prefetched.Remove(key);
+                req = r;
+            }
 
             var bundle = req.assetBundle;
             if (!bundle) return true;
 
             result = bundle;
-            served++;
+            lock (gate) served++;
             return false;
         }
 
@@ -310,7 +327,8 @@ namespace RiskOfFrames.Early
             if (!recording || !__result || bytes == null || key == null) return;
             // The key is added even if the write below fails, so Finish keeps whatever blob exists
             // for it.
-            if (!recorded.Add(key)) return;
+            lock (gate)
+                if (!recording || !recorded.Add(key)) return;
 
             try
             {
@@ -326,7 +344,7 @@ namespace RiskOfFrames.Early
                     if (File.Exists(blob)) File.Delete(blob);
                     File.Move(blob + ".tmp", blob);
                 }
-                File.AppendAllText(newListPath, key + "|" + bytes.Length + "\n");
+                lock (gate) File.AppendAllText(newListPath, key + "|" + bytes.Length + "\n");
             }
             catch { }
         }
@@ -344,22 +362,25 @@ namespace RiskOfFrames.Early
         // nothing claimed and deletes cached bytes that were not loaded this launch.
         public static void Finish()
         {
-            if (!recording) return;
-            recording = false;
-
             int unused = 0;
-            foreach (var holder in prefetched.Values)
+            lock (gate)
             {
-                try
+                if (!recording) return;
+                recording = false;
+
+                foreach (var holder in prefetched.Values)
                 {
-                    var bundle = ((AssetBundleCreateRequest)holder).assetBundle;
-                    // A bundle nobody claimed still holds memory; unloading with true also frees
-                    // anything loaded from it.
-                    if (bundle) { bundle.Unload(true); unused++; }
+                    try
+                    {
+                        var bundle = ((AssetBundleCreateRequest)holder).assetBundle;
+                        // A bundle nobody claimed still holds memory; unloading with true also
+                        // frees anything loaded from it.
+                        if (bundle) { bundle.Unload(true); unused++; }
+                    }
+                    catch { }
                 }
-                catch { }
+                prefetched.Clear();
             }
-            prefetched.Clear();
 
             try
             {

@@ -88,10 +88,13 @@ namespace RiskOfFrames
 
         private void FreezeFinishedDeathAnimations()
         {
-            // Every 300 frames, entries whose corpse was destroyed are dropped, so that this list
-            // does not grow without bound.
+            // Every 300 frames, entries whose corpse or Animator was destroyed are dropped, so that
+            // these lists do not grow without bound.
             if (Time.frameCount % 300 == 0)
+            {
                 frozenRagdolls.RemoveAll(f => !f.corpse);
+                frozenByUs.RemoveAll(a => !a);
+            }
 
             // At most eight entries are examined per frame, so the cost of this scan stays flat
             // however many corpses are tracked.
@@ -214,9 +217,11 @@ namespace RiskOfFrames
             int max = maxCorpses.Invoke();
             if (max < 0 || instances == null) return;
 
-            // Corpses already fading count as removed. For example, with 30 instances, 4
-            // dissolving and a limit of 20, six more are picked.
-            int tooMany = instances.Count - dissolving.Count - max;
+            // Corpses already fading, by this feature or by the game, count as removed. For example,
+            // with 30 instances, 4 dissolving and a limit of 20, six more are picked.
+            int tooMany = instances.Count - max;
+            foreach (Corpse c in instances)
+                if (c && c.dissolve) tooMany--;
             // The scan walks instancesList from the start, which is taken to be the oldest end.
             for (int i = 0; i < instances.Count && tooMany > 0; i++)
             {

@@ -30,6 +30,9 @@ namespace RiskOfFrames
             private readonly int sx, sy, sz;    // start position, half-unit cells
             private readonly int root;
             private readonly uint generic;
+            private readonly float scale;
+            private readonly Quaternion rotation;
+            private readonly Color32 color;
             private readonly bool send;
 
             public Key(EffectIndex index, EffectData data, bool send)
@@ -40,6 +43,7 @@ namespace RiskOfFrames
                 sx = Cell(data.start.x); sy = Cell(data.start.y); sz = Cell(data.start.z);
                 root = data.rootObject ? data.rootObject.GetInstanceID() : 0;
                 generic = data.genericUInt;
+                scale = data.scale; rotation = data.rotation; color = data.color;
             }
 
             /// <summary>
@@ -52,7 +56,8 @@ namespace RiskOfFrames
                 => send == o.send && effect == o.effect
                 && x == o.x && y == o.y && z == o.z
                 && sx == o.sx && sy == o.sy && sz == o.sz
-                && root == o.root && generic == o.generic;
+                && root == o.root && generic == o.generic
+                && scale == o.scale && rotation.Equals(o.rotation) && color.Equals(o.color);
 
             public override bool Equals(object obj) => obj is Key k && Equals(k);
 

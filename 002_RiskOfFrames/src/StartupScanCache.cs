@@ -338,7 +338,8 @@ namespace RiskOfFrames
                     // same target are skipped.
                     if (!(attribute is SearchableAttribute searchable)) continue;
                     try { registerAttribute(searchable, target); registered++; }
-                    catch { }
+                    // Reported in the original pass's format, as a failure there would be.
+                    catch (Exception e) { Console.WriteLine(string.Format("{0} failed for '{1}':  {2}", "ScanAllAssemblies", asm.FullName, e)); }
                 }
             }
             return true;

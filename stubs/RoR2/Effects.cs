@@ -14,6 +14,9 @@ namespace RoR2
         public Vector3 start;
         public GameObject rootObject;
         public uint genericUInt;
+        public float scale;
+        public Quaternion rotation;
+        public Color32 color;
     }
 
     public static partial class EffectManager

@@ -1,10 +1,11 @@
-// Test helper plugin: as a mod does, opens the bundles next to it, two embedded in it (from memory, from a stream) and its own Addressables
-// bundles (aa/); logs the engine state the patcher's startup tweaks change, whether a late config save reaches the file, and the game's item
-// display prefabs; holds the memory its config asks for during startup; after loading, loads the stages' scene bundles as the game
-// does on demand.
+// Test helper plugin: as a mod does, opens the bundles next to it, two embedded in it (from memory, from a stream), as many more from
+// memory on threads at once as its config asks, and its own Addressables bundles (aa/); logs the engine state the patcher's startup
+// tweaks change, whether a late config save reaches the file, and the game's item display prefabs; holds the memory its config asks
+// for during startup; after loading, loads the stages' scene bundles as the game does on demand.
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using BepInEx;
 using BepInEx.Configuration;
 using RoR2;
@@ -26,6 +27,16 @@ public class PatcherProbe : BaseUnityPlugin
             LogBundle(Path.GetFileName(file), AssetBundle.LoadFromFile(file));
         LogBundle("embedded", AssetBundle.LoadFromMemory(Encoding.ASCII.GetBytes("UnityFS\nprobe-embedded\n" + new string('x', 2000))));
         LogBundle("stream", AssetBundle.LoadFromStream(new MemoryStream(Encoding.ASCII.GetBytes("UnityFS\nprobe-stream\n" + new string('y', 2000)))));
+        // as several mods at once, each on a thread of its own, 64 loads each, all threads loading at the same moment
+        int threads = Config.Bind("Probe", "Embedded Bundle Threads", 0, "threads loading bundles from memory at once").Value;
+        var barrier = new Barrier(threads);
+        var loaders = Enumerable.Range(0, threads).Select(t => new Thread(() =>
+        {
+            for (int i = 0; i < 64; i++, barrier.SignalAndWait())
+                LogBundle("threaded", AssetBundle.LoadFromMemory(Encoding.ASCII.GetBytes($"UnityFS\nprobe-threaded-{t}-{i}\n" + new string('z', 2000))));
+        })).ToList();
+        loaders.ForEach(loader => loader.Start());
+        loaders.ForEach(loader => loader.Join());
         // its own Addressables bundles, outside StreamingAssets
         string own = Path.Combine(Path.GetDirectoryName(Info.Location), "aa");
         if (Directory.Exists(own))

@@ -140,32 +140,38 @@ namespace RiskOfFrames.Tests
             Assert.DoesNotContain("can't be loaded because another AssetBundle", log);
         }
 
-        // With embedded bundles on, the test plugin's bundles from memory and from a stream are prefetched as well.
+        // With embedded bundles on, the test plugin's bundles from memory and from a stream are prefetched as well, and so
+        // are those it loads on several threads at once.
         [Theory]
         [InlineData(false, "")]
         [InlineData(true, "")]
         [InlineData(true, "changed")]
         [InlineData(true, "mod removed")]
+        [InlineData(true, "on threads")]
         public void ModBundlePrefetch_RecordsModBundles_ServesEachOnceNextLaunch_AndClosesTheRest(bool embedded, string between)
         {
             string modBundle = Plugins("probe-mod.bundle"), blobs = Cache("RiskOfFrames-bundles");
             WriteBundle(modBundle, "probe-mod", 100);
             Launch.SetConfig(game, "Prefetch Embedded Mod Bundles", embedded ? "true" : "false");
+            // 16 threads loading 64 more each at the same moments
+            int threaded = between == "on threads" ? 16 * 64 : 0;
+            File.WriteAllText(Path.Combine(game, "BepInEx", "config", "test.PatcherProbe.cfg"), "[Probe]\nEmbedded Bundle Threads = " + threaded / 64 + "\n");
             Launch.Run(game);
-            Assert.Equal(embedded ? 3 : 1, File.ReadAllLines(Cache("RiskOfFrames-modbundles.txt.new")).Length);
-            Assert.Equal(embedded ? 2 : 0, Directory.Exists(blobs) ? Directory.GetFiles(blobs).Length : 0);
+            Assert.Equal((embedded ? 3 : 1) + threaded, File.ReadAllLines(Cache("RiskOfFrames-modbundles.txt.new")).Length);
+            Assert.Equal((embedded ? 2 : 0) + threaded, Directory.Exists(blobs) ? Directory.GetFiles(blobs).Length : 0);
 
             if (between == "changed") WriteBundle(modBundle, "probe-mod", 300);
             if (between == "mod removed") File.Delete(Plugins("PatcherProbe.dll"));
             string log = Launch.Run(game);
-            int started = (between == "changed" ? 0 : 1) + (embedded ? 2 : 0), used = between == "mod removed" ? 0 : started;
+            int started = (between == "changed" ? 0 : 1) + (embedded ? 2 : 0) + threaded, used = between == "mod removed" ? 0 : started;
             Assert.Contains(Early + "Mod bundle prefetch: started opening " + started + " mod asset bundles in the background", log);
             Assert.Contains(Early + "Mod bundle prefetch: " + used + " of " + started + " prefetched mod bundles used (" + (started - used) + " unused, closed)", log);
             if (between != "mod removed")
                 foreach (string opened in new[] { "probe-mod.bundle: probe-mod", "embedded: probe-embedded", "stream: probe-stream" })
                     Assert.Contains("Probe: opened " + opened, log);
+            Assert.DoesNotContain("Probe: opened threaded: failed", log);
             // cached blobs not loaded this launch are deleted
-            if (embedded) Assert.Equal(between == "mod removed" ? 0 : 2, Directory.GetFiles(blobs).Length);
+            if (embedded) Assert.Equal(between == "mod removed" ? 0 : 2 + threaded, Directory.GetFiles(blobs).Length);
         }
 
         [Fact]
