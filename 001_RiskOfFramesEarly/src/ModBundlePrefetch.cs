@@ -177,6 +177,18 @@ namespace RiskOfFrames.Early
             }
         }
 
+        // Takes the request started for this key out of the table, so only one load gets it; null
+        // when none was started.
+        static AssetBundleCreateRequest Claim(string key)
+        {
+            lock (gate)
+            {
+                if (!(prefetched.TryGetValue(key, out var holder) && holder is AssetBundleCreateRequest req)) return null;
+                prefetched.Remove(key);
+                return req;
+            }
+        }
+
         // Hands back an already open bundle when it was started above. Returns true when the
         // original method should run.
         static bool Serve(string path, uint crc, ulong offset, ref AssetBundle result)
@@ -190,13 +202,8 @@ namespace RiskOfFrames.Early
 
             // The entry is removed once claimed, so a second load of the same path runs the
             // original method and does not get the same bundle twice.
-            AssetBundleCreateRequest req;
-            lock (gate)
-            {
-                if (!(prefetched.TryGetValue(key, out var holder) && holder is AssetBundleCreateRequest r)) return true;
-                prefetched.Remove(key);
-                req = r;
-            }
+            var req = Claim(key);
+            if (req == null) return true;
 
             // Reading assetBundle before the request has finished makes the load complete
             // synchronously.
@@ -255,13 +262,8 @@ namespace RiskOfFrames.Early
             pendingKey = key;
             pendingBytes = bytes;
 
-            AssetBundleCreateRequest req;
-            lock (gate)
-            {
-                if (!(prefetched.TryGetValue(key, out var holder) && holder is AssetBundleCreateRequest r)) return true;
-                prefetched.Remove(key);
-                req = r;
-            }
+            var req = Claim(key);
+            if (req == null) return true;
 
             var bundle = req.assetBundle;
             if (!bundle) return true;
