@@ -8,7 +8,6 @@ using BepInEx;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using RiskOfFrames.Early;
 
 namespace RiskOfFrames.Early {
     /// <summary>

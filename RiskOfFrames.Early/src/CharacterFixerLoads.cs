@@ -78,7 +78,7 @@ namespace RiskOfFrames.Early {
                     ItemDisplayRule[] rules = set.keyAssetRuleGroups[i].displayRuleGroup.rules;
                     for (int j = 0; j < rules.Length; j++) {
                         // Rules that already hold a prefab are left alone and need no load.
-                        if (rules[j].followerPrefab != null) continue;  // already set
+                        if (rules[j].followerPrefab != null) continue;
                         AssetReferenceGameObject addr = rules[j].followerPrefabAddress;
                         if (addr == null || !addr.RuntimeKeyIsValid()) continue;
                         // Indices are stored instead of the rule, because ItemDisplayRule is
@@ -91,8 +91,7 @@ namespace RiskOfFrames.Early {
             foreach (var entry in entries) {
                 // A ref is used so that the assignment changes the array element and not a copy.
                 ref ItemDisplayRule rule = ref entry.Set.keyAssetRuleGroups[entry.Group].displayRuleGroup.rules[entry.Rule];
-                AsyncOperationHandle<GameObject> op = entry.Op;
-                rule.followerPrefab = op.WaitForCompletion();
+                rule.followerPrefab = entry.Op.WaitForCompletion();
             }
             EarlyPatcher.Log.LogInfo("CharacterFixer: " + assets.Count + " rule sets and " + entries.Count
                 + " display prefabs loaded in " + sw.Elapsed.TotalSeconds.ToString("0.00") + "s");

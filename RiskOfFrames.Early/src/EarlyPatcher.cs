@@ -30,7 +30,7 @@ namespace RiskOfFrames.Early {
     public static class EarlyPatcher {
         /// <summary>No plugin assembly is patched on disk; every startup load
         /// is deferred from inside the running process instead.</summary>
-        public static System.Collections.Generic.IEnumerable<string> TargetDLLs { get; } =
+        public static IEnumerable<string> TargetDLLs { get; } =
             new string[0];
 
         /// <summary>
@@ -137,7 +137,7 @@ namespace RiskOfFrames.Early {
             return false;
         }
 
-        private static void OnAssemblyLoad(object sender, System.AssemblyLoadEventArgs args) {
+        private static void OnAssemblyLoad(object sender, AssemblyLoadEventArgs args) {
             System.Reflection.Assembly asm = args.LoadedAssembly;
             string name;
             try {

@@ -37,8 +37,8 @@ namespace RiskOfFrames.Early
         const string MemPrefix = "mem:";
 
         // Bundle key -> AssetBundleCreateRequest already running.
-        static readonly Dictionary<string, object> prefetched =
-            new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        static readonly Dictionary<string, AssetBundleCreateRequest> prefetched =
+            new Dictionary<string, AssetBundleCreateRequest>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Keys already appended to the new list this launch, so a bundle loaded twice is written
@@ -101,7 +101,7 @@ namespace RiskOfFrames.Early
             try
             {
                 var harmony = new Harmony("renrovan.RiskOfFrames.Early.ModBundles");
-                var engine = typeof(AssetBundle);
+                var bundleType = typeof(AssetBundle);
 
                 // The three LoadFromFile overloads, each patched with a prefix and postfix
                 // matching its parameters.
@@ -114,18 +114,18 @@ namespace RiskOfFrames.Early
                 {
                     int n = types.Length;
                     harmony.Patch(
-                        AccessTools.Method(engine, "LoadFromFile", types),
+                        AccessTools.Method(bundleType, "LoadFromFile", types),
                         prefix: new HarmonyMethod(typeof(ModBundlePrefetch), n == 1 ? "Prefix1" : n == 2 ? "Prefix2" : "Prefix3"),
                         postfix: new HarmonyMethod(typeof(ModBundlePrefetch), n == 1 ? "Postfix1" : n == 2 ? "Postfix2" : "Postfix3"));
                 }
 
                 // Embedded bundles arrive as a byte[] or a stream; every static LoadFromMemory
                 // and LoadFromStream overload returning a bundle is patched.
-                foreach (var m in Embedded ? AccessTools.GetDeclaredMethods(engine) : new List<MethodInfo>())
+                foreach (var m in Embedded ? AccessTools.GetDeclaredMethods(bundleType) : new List<MethodInfo>())
                 {
                     // Instance methods and overloads returning something else (such as the Async
                     // variants) are left alone.
-                    if (!m.IsStatic || m.ReturnType != engine) continue;
+                    if (!m.IsStatic || m.ReturnType != bundleType) continue;
                     var ps = m.GetParameters();
                     if (ps.Length == 0) continue;
                     if (m.Name == "LoadFromMemory" && ps[0].ParameterType == typeof(byte[]))
@@ -183,7 +183,7 @@ namespace RiskOfFrames.Early
         {
             lock (gate)
             {
-                if (!(prefetched.TryGetValue(key, out var holder) && holder is AssetBundleCreateRequest req)) return null;
+                if (!prefetched.TryGetValue(key, out var req)) return null;
                 prefetched.Remove(key);
                 return req;
             }
@@ -370,11 +370,11 @@ namespace RiskOfFrames.Early
                 if (!recording) return;
                 recording = false;
 
-                foreach (var holder in prefetched.Values)
+                foreach (var req in prefetched.Values)
                 {
                     try
                     {
-                        var bundle = ((AssetBundleCreateRequest)holder).assetBundle;
+                        var bundle = req.assetBundle;
                         // A bundle nobody claimed still holds memory; unloading with true also
                         // frees anything loaded from it.
                         if (bundle) { bundle.Unload(true); unused++; }
