@@ -136,7 +136,7 @@ namespace RiskOfFrames
 
         // Handles the "none" steady state of TwoPartThing. If the steady state cannot be
         // identified, or anything fails, the real method runs.
-        private static bool TwoPartThingPrefix(UnityEngine.MonoBehaviour __instance)
+        private static bool TwoPartThingPrefix(MonoBehaviour __instance)
         {
             if (instance == null || !instance.Enabled || !__instance) return true;
             // Any exception makes the original TwoPartThing run in place of this handler.
@@ -144,39 +144,38 @@ namespace RiskOfFrames
             catch { return true; }
         }
 
-        private bool TrySteadyState(UnityEngine.MonoBehaviour mapper)
+        private bool TrySteadyState(MonoBehaviour mapper)
         {
-            object m = mapper;
-            Animator anim2 = a2(m);
+            Animator anim2 = a2(mapper);
 
             // Only a two-part mapper with no clip playing and a2 disabled is handled. Every other
             // case goes to the original method.
-            if (currentClip(m) != null || !twopart(m) || !anim2 || anim2.enabled) return false;
+            if (currentClip(mapper) != null || !twopart(mapper) || !anim2 || anim2.enabled) return false;
             AnimatorStateInfo state = anim2.GetCurrentAnimatorStateInfo(0);
             if (!state.IsName("none")) return false;
 
             int key = mapper.GetInstanceID();
             if (!mapperCache.TryGetValue(key, out MapperCache cache))
             {
-                SkinnedMeshRenderer smr = smr2(m);
+                SkinnedMeshRenderer smr = smr2(mapper);
                 string modelName = smr && smr.transform.parent ? smr.transform.parent.gameObject.name : "";
                 string a2Parent = anim2.transform.parent ? anim2.transform.parent.name : "";
                 cache = new MapperCache
                 {
                     enableA1 = modelName == "mdlCHEF" || a2Parent == "Bastian"
-                               || (jank(m) && a2Parent != "mdlAssassin"),
+                               || (jank(mapper) && a2Parent != "mdlAssassin"),
                 };
                 mapperCache[key] = cache;
             }
 
-            if (!ragdolling(m))
+            if (!ragdolling(mapper))
             {
                 if (cache.enableA1)
                 {
-                    Animator a1Anim = a1(m);
+                    Animator a1Anim = a1(mapper);
                     if (a1Anim) a1Anim.enabled = true;
                 }
-                oneFrameAnimatorLeeWay(m) = true;
+                oneFrameAnimatorLeeWay(mapper) = true;
             }
             // a2 is disabled whether or not the mapper is ragdolling.
             anim2.enabled = false;
@@ -189,7 +188,7 @@ namespace RiskOfFrames
                 if (anim2.name == "loader") cache.ik = null;
             }
             // A destroyed IK component must not be touched.
-            if (cache.ik as Behaviour is Behaviour ik && ik) ik.enabled = true;
+            if (cache.ik is Behaviour ik && ik) ik.enabled = true;
             return true;
         }
     }

@@ -112,7 +112,7 @@ internal sealed class FastPostProcessingInit : Feature
         // Sorted so load order does not change the key.
         ids.Sort(StringComparer.Ordinal);
         using var sha = SHA1.Create();
-        var digest = sha.ComputeHash(Encoding.UTF8.GetBytes("pp1\n" + string.Join("\n", ids)));
+        var digest = sha.ComputeHash(Encoding.UTF8.GetBytes(CacheVersion + "\n" + string.Join("\n", ids)));
         key = BitConverter.ToString(digest).Replace("-", "");
         return candidates;
     }
@@ -175,8 +175,7 @@ internal sealed class FastPostProcessingInit : Feature
     {
         if (instance == null || !instance.Enabled) return true;
         var watch = Stopwatch.StartNew();
-        string key;
-        var candidates = Candidates(out key);
+        var candidates = Candidates(out var key);
         var cached = LoadCache(key, candidates);
         if (cached != null)
         {

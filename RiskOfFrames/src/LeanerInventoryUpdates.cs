@@ -65,8 +65,8 @@ internal sealed class LeanerInventoryUpdates : Feature
         if (info.player) return true;
         // Converts fixed time into a step count. With a 0.02 s step at 10.00 s this is 500; an
         // inventory with offset 0 refreshes on 500, 504, 508.
-        var phase = Mathf.RoundToInt(Time.fixedTime / Time.fixedDeltaTime);
-        if ((phase + info.phase) % Interval == 0) return true;
+        var step = Mathf.RoundToInt(Time.fixedTime / Time.fixedDeltaTime);
+        if ((step + info.phase) % Interval == 0) return true;
         RofStats.InventoryRefreshesSkipped++;
         return false;
     }

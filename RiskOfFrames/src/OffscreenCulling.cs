@@ -24,7 +24,7 @@ namespace RiskOfFrames
         private static OffscreenCulling instance;
 
         // Skinned renderers per IK component; cleared when it grows past 4096 entries.
-        private static readonly Dictionary<UnityEngine.Component, Renderer[]> ikRenderers = new Dictionary<UnityEngine.Component, Renderer[]>();
+        private static readonly Dictionary<Component, Renderer[]> ikRenderers = new Dictionary<Component, Renderer[]>();
 
         private ConfigEntry<bool> animators, particles;
         private static bool templatesDone;
@@ -135,7 +135,7 @@ namespace RiskOfFrames
 
         // Skip solving an IK that no visible skinned renderer will draw.
         // An IK whose model is missing or has no skinned renderer always solves.
-        private static bool IkPrefix(UnityEngine.Component __instance)
+        private static bool IkPrefix(Component __instance)
         {
             if (!On || !instance.animators.Value || !__instance) return true;
             // Renderer lists are cached per IK component because GetComponentsInChildren on every

@@ -42,7 +42,7 @@ namespace RiskOfFrames
                 new ConfigDescription("Seconds per logged line.", new AcceptableValueRange<float>(5f, 600f)));
         }
 
-        public override void Install(HarmonyLib.Harmony harmony)
+        public override void Install(Harmony harmony)
         {
             instance = this;
             path = Path.Combine(Paths.BepInExRootPath, "RiskOfFrames-perf.csv");

@@ -107,7 +107,7 @@ namespace RiskOfFrames
             Features.Add(new EarlyFeature("Pause Garbage Collection During Startup", "While the game starts up, don't run the garbage collector (it repeatedly scans the multi-GB heap of a big pack while almost nothing is garbage yet). Switched back on at the main menu, or immediately if memory use passes the limit below. Takes effect at the next launch."));
             // Bound here because no feature object owns this setting; the patcher reads it from
             // the same config file.
-            base.Config.Bind("Pause Garbage Collection During Startup", "Startup Memory Limit (MB)", 5120, new BepInEx.Configuration.ConfigDescription("If memory use passes this during startup, garbage collection is switched back on right away.", new BepInEx.Configuration.AcceptableValueRange<int>(1024, 32768)));
+            Config.Bind("Pause Garbage Collection During Startup", "Startup Memory Limit (MB)", 5120, new ConfigDescription("If memory use passes this during startup, garbage collection is switched back on right away.", new AcceptableValueRange<int>(1024, 32768)));
             Features.Add(new EarlyFeature("High Loading Priority During Startup", "Give Unity's background loading thread high priority from the moment mods start loading (the game itself only does this later). Back to normal at the main menu. Takes effect at the next launch."));
             Features.Add(new EarlyFeature("Skip Log Stack Traces During Startup", "During startup, info and warning log messages don't record a stack trace (errors still do). Back to normal at the main menu. Takes effect at the next launch."));
             Features.Add(new EarlyFeature("Prefetch Mod Asset Bundles", "Remember which asset bundle files mods open while they load, and at the next launch start opening them all in the background as soon as mods begin loading; each mod gets its bundle already open. Bundles nobody asks for are closed again. Takes effect at the next launch."));
@@ -157,7 +157,7 @@ namespace RiskOfFrames
         // Set false when a prerequisite is missing; the log says why.
         public bool Available { get; private set; } = true;
         public string UnavailableReason { get; private set; }
-        public BepInEx.Configuration.ConfigEntry<bool> Toggle { get; private set; }
+        public ConfigEntry<bool> Toggle { get; private set; }
 
         public void Bind(ConfigFile config)
         {

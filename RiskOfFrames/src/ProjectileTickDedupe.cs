@@ -127,7 +127,7 @@ internal sealed class ProjectileTickDedupe : Feature
         pendingNetwork.Clear();
         // The original expects a physics step length, so the fixed step is passed even though this
         // runs once per rendered frame.
-        var deltaTime = UnityEngine.Time.fixedDeltaTime;
+        var deltaTime = Time.fixedDeltaTime;
         runningNetwork = true;
         try
         {

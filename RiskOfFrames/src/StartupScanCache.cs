@@ -62,7 +62,7 @@ namespace RiskOfFrames
             var mi = target as MemberInfo;
             line += mi != null
                 ? (mi.DeclaringType?.FullName + "." + mi.Name + "#" + mi.MetadataToken)
-                : (target != null ? target.ToString() : null);
+                : target?.ToString();
             // Rolling hash over registrations in order: two runs that register the same attributes
             // on the same targets in the same order log the same fingerprint.
             fingerprint = line.Aggregate(fingerprint * 31L, (hash, c) => hash * 31L + c);
@@ -72,25 +72,25 @@ namespace RiskOfFrames
         {
             instance = this;
             cachePath = Path.Combine(Paths.CachePath, "RiskOfFrames-scancache.txt");
-            MethodInfo sa = AccessTools.Method(typeof(SearchableAttribute), "ScanAllAssemblies");
+            MethodInfo scanAll = AccessTools.Method(typeof(SearchableAttribute), "ScanAllAssemblies");
             MethodInfo oneAssembly = AccessTools.Method(typeof(SearchableAttribute), "ScanAssembly");
-            MethodInfo ra = AccessTools.Method(typeof(SearchableAttribute), "RegisterAttribute");
+            MethodInfo register = AccessTools.Method(typeof(SearchableAttribute), "RegisterAttribute");
             // The prefix and Replay add to this live set; a null here means the field was not
             // found or not a HashSet<string>, and the feature turns itself off.
             blacklist = AccessTools.Field(typeof(SearchableAttribute), "assemblyBlacklist")?.GetValue(null) as HashSet<string>;
-            if (sa == null || oneAssembly == null || ra == null || blacklist == null)
+            if (scanAll == null || oneAssembly == null || register == null || blacklist == null)
             {
                 Disable("SearchableAttribute layout changed");
                 return;
             }
             scanAssembly = AccessTools.MethodDelegate<Action<Assembly>>(oneAssembly, null, true);
-            registerAttribute = AccessTools.MethodDelegate<Action<SearchableAttribute, object>>(ra, null, true);
+            registerAttribute = AccessTools.MethodDelegate<Action<SearchableAttribute, object>>(register, null, true);
             // The prefix returns false, so the original ScanAllAssemblies never runs while the
             // feature is enabled.
-            harmony.Patch(sa, prefix: new HarmonyMethod(typeof(StartupScanCache), nameof(ScanAllPrefix)));
+            harmony.Patch(scanAll, prefix: new HarmonyMethod(typeof(StartupScanCache), nameof(ScanAllPrefix)));
             // Postfix on the single registration point, so both live scans and replays are
             // recorded and fingerprinted.
-            harmony.Patch(ra, postfix: new HarmonyMethod(typeof(StartupScanCache), nameof(RegisterPostfix)));
+            harmony.Patch(register, postfix: new HarmonyMethod(typeof(StartupScanCache), nameof(RegisterPostfix)));
             ConVarScan.Install(harmony);
         }
 
@@ -390,9 +390,9 @@ namespace RiskOfFrames
             {
                 try
                 {
-                    foreach (FieldInfo fi in type.GetFields(MemberFlags | BindingFlags.Instance | BindingFlags.Static))
+                    foreach (FieldInfo fi in type.GetFields(MemberFlags))
                         if (fi.FieldType.IsSubclassOf(typeof(BaseConVar))) return true;
-                    foreach (MethodInfo m in type.GetMethods(MemberFlags | BindingFlags.Instance | BindingFlags.Static))
+                    foreach (MethodInfo m in type.GetMethods(MemberFlags))
                         if (m.GetCustomAttribute<RoR2.ConVarProviderAttribute>() != null) return true;
                     return false;
                 }
@@ -444,7 +444,7 @@ namespace RiskOfFrames
                 {
                     try
                     {
-                        foreach (FieldInfo fi in type.GetFields(MemberFlags | BindingFlags.Instance | BindingFlags.Static))
+                        foreach (FieldInfo fi in type.GetFields(MemberFlags))
                         {
                             try
                             {
@@ -457,7 +457,7 @@ namespace RiskOfFrames
                             }
                             catch (Exception e) { Plugin.Log.LogDebug(e); }
                         }
-                        foreach (MethodInfo methodInfo in type.GetMethods(MemberFlags | BindingFlags.Instance | BindingFlags.Static))
+                        foreach (MethodInfo methodInfo in type.GetMethods(MemberFlags))
                         {
                             try
                             {
