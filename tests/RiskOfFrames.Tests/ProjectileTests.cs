@@ -15,7 +15,7 @@ namespace RiskOfFrames.Tests
     // Projectile Per-Frame Updates, Faster Target Searches and Lean Projectile Physics, driven as the game drives them:
     // projectiles, ghosts, missiles and searches of the stand-in game over frames with several physics steps each.
     [Collection("game")]
-    public sealed class InGameTests3 : IDisposable
+    public sealed class ProjectileTests : IDisposable
     {
         private static readonly MethodInfo GhostFixedUpdate = AccessTools.Method(typeof(ProjectileGhostController), "FixedUpdate");
         private static readonly MethodInfo NetworkFixedUpdate = AccessTools.Method(typeof(ProjectileNetworkTransform), "MyFixedUpdate");
@@ -23,16 +23,16 @@ namespace RiskOfFrames.Tests
         private static readonly MethodInfo Raycast = AccessTools.Method(typeof(Physics), nameof(Physics.Raycast),
             new[] { typeof(Vector3), typeof(Vector3), typeof(float), typeof(int), typeof(QueryTriggerInteraction) });
         private static readonly Dictionary<(MethodBase, object), int> runs = new();
-        private readonly Harmony counter = new Harmony("tests.InGameTests3");
+        private readonly Harmony counter = new Harmony("tests.ProjectileTests");
         private readonly List<GameObject> created = new();
         private readonly bool wasServer = NetworkServer.active, wasClient = NetworkClient.active;
         private readonly List<NetworkConnection> connections = NetworkServer.connections.ToList();
 
-        public InGameTests3()
+        public ProjectileTests()
         {
             runs.Clear();
             foreach (var method in new[] { GhostFixedUpdate, NetworkFixedUpdate, FindTarget, Raycast })
-                counter.Patch(method, postfix: new HarmonyMethod(typeof(InGameTests3), nameof(Count)));
+                counter.Patch(method, postfix: new HarmonyMethod(typeof(ProjectileTests), nameof(Count)));
         }
 
         public void Dispose()

@@ -11,7 +11,7 @@ namespace RiskOfFrames.Tests
     // Leaner Inventory Updates, Limit Catch-Up Spikes and Overload Mode, driven by the stand-in game's frames and fixed
     // steps as a host, a single player or a client, with the plugin started by the fixture.
     [Collection("game")]
-    public sealed class InGameTests4 : IDisposable
+    public sealed class SimulationStepTests : IDisposable
     {
         private const string Overload = "Overload Mode (30 Hz When Overloaded)", StepCap = "Limit Catch-Up Spikes";
         private readonly float fixedDeltaTime = Time.fixedDeltaTime, maximumDeltaTime = Time.maximumDeltaTime, timeScale = Time.timeScale;

@@ -15,7 +15,7 @@ namespace RiskOfFrames.Tests
     // Merge Duplicate Effects, Idle Sound Emitters, Merge Duplicate Sounds and the Performance Log, driven as the game
     // drives them: spawns, sounds and frames of the stand-in game, with the plugin started by the fixture.
     [Collection("game")]
-    public sealed class InGameTests2
+    public sealed class EffectAndSoundTests
     {
         private static EffectData At(float x, uint generic = 0) => new EffectData { origin = new Vector3(x, 7f, 0f), genericUInt = generic };
 

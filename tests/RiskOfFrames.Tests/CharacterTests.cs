@@ -12,7 +12,7 @@ namespace RiskOfFrames.Tests
 {
     // Damage numbers, corpses, offscreen culling and CustomEmotesAPI, driven as the game drives them.
     [Collection("game")]
-    public sealed class InGameTests1
+    public sealed class CharacterTests
     {
         private static readonly (float amount, Vector3 position, bool crit, TeamIndex team, DamageColorIndex color)[] Hits =
         {
@@ -280,7 +280,7 @@ namespace RiskOfFrames.Tests
         {
             var feature = GameFixture.Feature("CustomEmotesAPI Idle Cost");
             var harmony = new Harmony("RiskOfFrames.Tests.TwoPartThing");
-            harmony.Patch(AccessTools.Method(typeof(BoneMapper), "TwoPartThing"), postfix: new HarmonyMethod(typeof(InGameTests1), nameof(RecordRun)));
+            harmony.Patch(AccessTools.Method(typeof(BoneMapper), "TwoPartThing"), postfix: new HarmonyMethod(typeof(CharacterTests), nameof(RecordRun)));
             var mapper = recorded = NewMapper("mapper", "mdlCommando", jank: true);
             var ik = mapper.a2.transform.parent.gameObject.AddComponent<InverseKinematics>();
             ik.enabled = false;
