@@ -177,16 +177,27 @@ namespace RiskOfFrames.Early
             }
         }
 
-        // Takes the request started for this key out of the table, so only one load gets it; null
-        // when none was started.
-        static AssetBundleCreateRequest Claim(string key)
+        // Hands the bundle started for this key to this load. The entry is removed once claimed, so
+        // a second load of the same key runs the original method and does not get the same bundle
+        // twice. Returns true when the original method should run.
+        static bool Claim(string key, ref AssetBundle result)
         {
+            AssetBundleCreateRequest req;
             lock (gate)
             {
-                if (!prefetched.TryGetValue(key, out var req)) return null;
+                if (!prefetched.TryGetValue(key, out req)) return true;
                 prefetched.Remove(key);
-                return req;
             }
+
+            // Reading assetBundle before the request has finished makes the load complete
+            // synchronously.
+            var bundle = req.assetBundle;
+            // A failed prefetch yields no bundle; the original method then opens the file itself.
+            if (!bundle) return true;
+
+            result = bundle;
+            lock (gate) served++;
+            return false;
         }
 
         // Hands back an already open bundle when it was started above. Returns true when the
@@ -200,20 +211,7 @@ namespace RiskOfFrames.Early
             try { key = Path.GetFullPath(path); }
             catch { return true; }
 
-            // The entry is removed once claimed, so a second load of the same path runs the
-            // original method and does not get the same bundle twice.
-            var req = Claim(key);
-            if (req == null) return true;
-
-            // Reading assetBundle before the request has finished makes the load complete
-            // synchronously.
-            var bundle = req.assetBundle;
-            // A failed prefetch yields no bundle; the original method then opens the file itself.
-            if (!bundle) return true;
-
-            result = bundle;
-            lock (gate) served++;
-            return false;
+            return Claim(key, ref result);
         }
 
         // Records a bundle from the plugins folder that this launch loaded, so the next
@@ -262,15 +260,7 @@ namespace RiskOfFrames.Early
             pendingKey = key;
             pendingBytes = bytes;
 
-            var req = Claim(key);
-            if (req == null) return true;
-
-            var bundle = req.assetBundle;
-            if (!bundle) return true;
-
-            result = bundle;
-            lock (gate) served++;
-            return false;
+            return Claim(key, ref result);
         }
 
         // LoadFromMemory(byte[] [, uint crc]) and LoadFromMemory(byte[], uint, ulong)
