@@ -249,9 +249,8 @@ namespace RiskOfFrames
                 }
                 catch (Exception e)
                 {
-                    // Same message format as the original pass, so a failing assembly does not
-                    // stop the rest.
-                    Console.WriteLine(string.Format("{0} failed for '{1}':  {2}", "ScanAllAssemblies", assembly.FullName, e));
+                    // A failing assembly does not stop the rest.
+                    ReportScanFailure(assembly, e);
                 }
             }
             Plugin.Log.LogInfo(string.Format("{0}: attribute scan {1:0.00}s ({2} assemblies from cache, {3} scanned, {4} attributes registered, fingerprint {5:X})",
@@ -260,6 +259,13 @@ namespace RiskOfFrames
             // console-variable section to keep.
             if (CacheComplete && (scanned > 0 || cachedConVarTypes == null)) SaveCache();
             return false;
+        }
+
+        // Same message format as the original pass, for a failed scan or a failed replayed
+        // registration alike.
+        private static void ReportScanFailure(Assembly assembly, Exception e)
+        {
+            Console.WriteLine(string.Format("{0} failed for '{1}':  {2}", "ScanAllAssemblies", assembly.FullName, e));
         }
 
         private static void RegisterPostfix(SearchableAttribute attribute, object target)
@@ -338,8 +344,7 @@ namespace RiskOfFrames
                     // same target are skipped.
                     if (!(attribute is SearchableAttribute searchable)) continue;
                     try { registerAttribute(searchable, target); registered++; }
-                    // Reported in the original pass's format, as a failure there would be.
-                    catch (Exception e) { Console.WriteLine(string.Format("{0} failed for '{1}':  {2}", "ScanAllAssemblies", asm.FullName, e)); }
+                    catch (Exception e) { ReportScanFailure(asm, e); }
                 }
             }
             return true;
