@@ -114,13 +114,8 @@ namespace RiskOfFrames
     /// FixedUpdate keep running every frame, so the loading work itself is not slowed. Rendering every frame
     /// is restored as soon as loading finishes.
     /// </summary>
-    internal sealed class LeanLoadingScreen : Feature
+    internal sealed class LeanLoadingScreen : RaisedWhileLoading
     {
-        /// <summary>
-        /// Cleared once on completion, so enabling the feature later has no effect.
-        /// </summary>
-        private static bool active = true;
-        private static bool overriding;
         private ConfigEntry<int> interval;
 
         public override string Name { get { return "Draw Loading Screen Less Often"; } }
@@ -133,55 +128,25 @@ namespace RiskOfFrames
                 new ConfigDescription("While loading, draw one frame out of this many.", new AcceptableValueRange<int>(1, 30)));
         }
 
-        public override void Install(Harmony harmony)
-        {
-            RoR2Application.onLoad += Done;
-        }
+        // Nothing is kept: the loading screen is put back to rendering every frame.
+        protected override void Keep() { }
 
-        protected override void OnEnabled()
+        protected override void Raise()
         {
-            Apply();
-        }
-
-        public override void Update()
-        {
-            if (!active) return;
-            if (RoR2Application.loadFinished) { Done(); return; }
-            Apply();
-        }
-
-        private void Apply()
-        {
-            // After loading ends, enabling the feature again does not bring frame skipping back.
-            if (!active) return;
-            overriding = true;
             if (OnDemandRendering.renderFrameInterval != interval.Value) OnDemandRendering.renderFrameInterval = interval.Value;
         }
 
-        private void Done()
+        protected override void PutBack()
         {
-            if (!active) return;
-            active = false;
-            Restore();
-        }
-
-        protected override void OnDisabled()
-        {
-            Restore();
-        }
-
-        private static void Restore()
-        {
-            if (!overriding) return;
-            overriding = false;
             // 1 means render every frame.
             OnDemandRendering.renderFrameInterval = 1;
         }
     }
 
     /// <summary>
-    /// Shape shared by the features below that raise an engine or game value while loading: the value found is kept,
-    /// raised every frame until loading finishes, and put back when loading finishes or the toggle goes off.
+    /// Shape shared by the features that raise an engine or game value while loading (the frame interval above and the
+    /// features below): the value found is kept, raised every frame until loading finishes, and put back when loading
+    /// finishes or the toggle goes off.
     /// </summary>
     internal abstract class RaisedWhileLoading : Feature
     {
@@ -207,6 +172,7 @@ namespace RiskOfFrames
 
         private void Apply()
         {
+            // After loading ends, enabling the feature again does not raise the value again.
             if (!active) return;
             if (!overriding)
             {
